@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using System.Threading.Tasks;
+
+
+/// <summary>
+/// Places cars one at a time, keeping for each car a position whose solver result needs the most
+/// moves.
+/// </summary>
+public class DesktopGenerator : MonoBehaviour
+{
+	private static CarManager carManager;
+	private int generatorCar_Size;
+	private bool generatorCar_isHorizontal;
+	private static bool generatorCar_continueGeneration = true;
+	private int generatorCar_x_pos;
+	private int generatorCar_y_pos;
+	public bool isDuringGeneration { get; private set; }
+	private System.Object lockObject = new System.Object();
+    System.Random random = new System.Random();
+    List<Pos> possiblePositions;
+
+    public DesktopGenerator(CarManager act_carManager)
+	{
+        isDuringGeneration = false;
+        carManager = act_carManager;
+    }
+
+    public void Generate()
+    {
+        isDuringGeneration = true;
+        Array values = Enum.GetValues(typeof(VisibleCar.Directions));
+
+		generatorCar_continueGeneration = true;
+
+		// The target car always starts on the goal row at a random column 0..MapSize-4, facing
+		// Right.
+		generatorCar_x_pos = random.Next(FieldManager.MapSize - 3);
+		generatorCar_y_pos = FieldManager.GoalFieldY;
+		carManager.CreateCar(generatorCar_x_pos, generatorCar_y_pos, carManager.car2Prefab, VisibleCar.Directions.Right, carManager.winParticle);
+        CarManager.solver.LoadingStart();
+
+        int maxnCarNumber = 30;
+
+		// Stops after 30 iterations, when a placement finds no position, or when
+		// CarManager.killTasks is set.
+		for (int i = 0; i < maxnCarNumber && generatorCar_continueGeneration && !CarManager.killTasks; i++)
+        {
+			VisibleCar.Directions newCarDirection;
+			GameObject newCarType = carManager.carPrefabs[random.Next(carManager.carPrefabs.Count)];
+
+			if (i < 3)
+			{
+				// The first three cars take directions 0, 1 and 2 in turn, so early cars get mixed
+				// orientations.
+				newCarDirection = (VisibleCar.Directions)(i % 4);
+			}
+			else
+            {
+				if(random.Next(2) == 0)//50%
+                {
+					newCarDirection = (VisibleCar.Directions)(values.GetValue(random.Next(values.Length)));
+					// The extra increment shortens the loop, so fewer than 30 cars are placed when
+					// random directions are drawn.
+					i++;
+                }
+                else//50%
+                {
+					newCarDirection = (VisibleCar.Directions)(i % 4);
+				}
+			}
+
+			if (newCarDirection == VisibleCar.Directions.Left || newCarDirection == VisibleCar.Directions.Right)
+			{
+				generatorCar_isHorizontal = true;
+			}
+			else
+			{
+				generatorCar_isHorizontal = false;
+			}
+
+			// A prefab name starting with "Car" is two cells long; every other prefab is three.
+			if (newCarType.name.Substring(0, 3) == "Car")
+			{
+				generatorCar_Size = 2;
+			}
+			else
+			{
+				generatorCar_Size = 3;
+			}
+
+
+			SetGeneratePositions(newCarType, newCarDirection);
+
+			if (generatorCar_continueGeneration)
+			{
+				carManager.CreateCar(generatorCar_x_pos, generatorCar_y_pos, newCarType, newCarDirection, carManager.winParticle);
+			}
+			else
+            {
+				// If no spot fits, retry the same car in the other orientation.
+				if (generatorCar_isHorizontal)
+                {
+					generatorCar_isHorizontal = false;
+					newCarDirection = VisibleCar.Directions.Up;
+				}
+				else
+				{
+					generatorCar_isHorizontal = true;
+					newCarDirection = VisibleCar.Directions.Right;
+				}
+
+				SetGeneratePositions(newCarType, newCarDirection);
+
+				if (generatorCar_continueGeneration)
+				{
+					carManager.CreateCar(generatorCar_x_pos, generatorCar_y_pos, newCarType, newCarDirection, carManager.winParticle);
+				}
+				else if (generatorCar_Size == 3)
+				{
+					generatorCar_Size = 2;
+					newCarType = carManager.carPrefabs[random.Next(5)];
+					SetGeneratePositions(newCarType, newCarDirection);
+					if (generatorCar_continueGeneration)
+					{
+						carManager.CreateCar(generatorCar_x_pos, generatorCar_y_pos, newCarType, newCarDirection, carManager.winParticle);
+					}
+					else
+					{
+						if (generatorCar_isHorizontal)
+						{
+							generatorCar_isHorizontal = false;
+							newCarDirection = VisibleCar.Directions.Up;
+						}
+						else
+						{
+							generatorCar_isHorizontal = true;
+							newCarDirection = VisibleCar.Directions.Right;
+						}
+
+						SetGeneratePositions(newCarType, newCarDirection);
+
+						if (generatorCar_continueGeneration)
+						{
+							carManager.CreateCar(generatorCar_x_pos, generatorCar_y_pos, newCarType, newCarDirection, carManager.winParticle);
+						}
+					}
+				}
+
+			}
+		}//конец тела генерации
+
+
+		CarManager.solver.LoadingEnd();
+
+
+		ButtonManager.OptStepTextRefresh(CarManager.stepNumber.ToString());
+
+        FieldManager.isThereAnyProcess = false;
+
+		// Snapshot of the finished layout, rebuilt from the live cars after generation.
+		CarManager.SavedCars = new List<VisibleCar>();
+
+		foreach (GameCar actGameCar in CarManager.cars)
+		{
+			VisibleCar newVisibleCar = new VisibleCar(actGameCar.field_x, actGameCar.field_y, actGameCar.CarType, actGameCar.direction);
+			CarManager.SavedCars.Add(newVisibleCar);
+		}
+
+		isDuringGeneration = false;
+	}
+
+	/// <summary>
+	/// Lists every free spot for the current car, solves each, and keeps one of the spots with the
+	/// highest move count.
+	/// </summary>
+	void SetGeneratePositions(GameObject carType, VisibleCar.Directions direction)
+	{
+		generatorCar_continueGeneration = true;
+
+		possiblePositions = new List<Pos>();
+        List<Pos> generatePosArray = new List<Pos>();
+		bool[,] barrierMap = FieldManager.BarrierMap(CarManager.cars.Cast<ParentCar>().ToList());
+
+		if (generatorCar_isHorizontal)
+		{
+			// The bound MapSize - size leaves out the last start column, e.g. on a 6 grid a 2-cell
+			// car starts at 0..3 only.
+			for (int i = 0; i < FieldManager.MapSize - generatorCar_Size; i++)
+			{
+				for (int j = 0; j < FieldManager.MapSize; j++)
+				{
+					// Horizontal cars are never placed on the goal row, so the target's lane is
+					// not shared lengthwise.
+					if (j != FieldManager.GoalFieldY)
+					{
+						bool isNotBarrierBetween = true;
+						for (int k = 0; k < generatorCar_Size && k < FieldManager.MapSize; k++)
+						{
+							if (barrierMap[i + k, j])
+							{
+								isNotBarrierBetween = false;
+							}
+						}
+						if (isNotBarrierBetween)
+						{
+							generatePosArray.Add(new Pos { x=i, y=j });
+						}
+					}
+				}
+			}
+		}
+		else
+		{
+			for (int i = 0; i < FieldManager.MapSize; i++)
+			{
+				for (int j = 0; j < FieldManager.MapSize - generatorCar_Size; j++)
+				{
+					bool isNotBarrierBetween = true;
+					for (int k = 0; k < generatorCar_Size && k < FieldManager.MapSize; k++)
+					{
+						if (barrierMap[i, j + k])
+						{
+							isNotBarrierBetween = false;
+						}
+					}
+					if (isNotBarrierBetween)
+					{
+						generatePosArray.Add(new Pos { x = i, y = j });
+					}
+				}
+			}
+		}
+
+		// Solvers run in parallel and report through TryPutFromGeneratorEnd, so possiblePositions
+		// must be filled under the lock there.
+		Parallel.ForEach(generatePosArray, actPos => {
+			TryPutFromGerenerator(actPos.x, actPos.y, generatorCar_Size, generatorCar_isHorizontal);
+		});
+
+
+		if (possiblePositions.Count > 0)
+        {
+			int maxValue = possiblePositions.Max(x => x.value);
+			// stepNumber holds the move count of the last chosen placement, shown as the optimal
+			// step count after generation.
+			CarManager.stepNumber = maxValue;
+			List<Pos> maxValuePositions = possiblePositions.Where(x => x.value == maxValue).ToList();
+			Pos pos_chosen = maxValuePositions[random.Next(maxValuePositions.Count())];
+			generatorCar_x_pos = pos_chosen.x;
+			generatorCar_y_pos = pos_chosen.y;
+		}
+		else
+		{
+            // No solvable spot: the caller tries another orientation or size, or ends generation.
+            generatorCar_continueGeneration = false;
+        }
+	}
+
+	private void TryPutFromGerenerator(int i, int j, int size, bool isHorizontal)
+	{
+		List<SolverCar> newSolverCars = AutoSolver.GameToSolverCar(CarManager.cars);
+		SolverCar actGeneratedCar = new SolverCar(i, j, size, false, isHorizontal);
+		newSolverCars.Add(actGeneratedCar);
+
+		AutoSolver generatorSolver = new AutoSolver(newSolverCars, carManager);
+
+		generatorSolver.Solve(AutoSolver.WhereFrom.mapGenerator);
+	}
+
+	/// <summary>
+	/// Solver callback; -1 means unsolvable and is discarded.
+	/// </summary>
+	public void TryPutFromGeneratorEnd(int stepNumber, SolverCar actCar)
+	{
+		if (stepNumber != -1)
+		{
+			lock (lockObject)
+			{
+				possiblePositions.Add(new Pos { x=actCar.field_x, y=actCar.field_y, value=stepNumber });
+			}
+		}
+	}
+}
+
+/// <summary>
+/// A candidate cell plus the move count the solver returned for it.
+/// </summary>
+internal struct Pos
+{
+	public int x { get; set; }
+	public int y { get; set; }
+	public int value { get; set; }
+}
