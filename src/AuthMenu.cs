@@ -3,11 +3,7 @@ using UnityEngine.Networking;
 using TMPro;
 using UnityEngine.UI;
 using static Menu;
-using static UnityEngine.Rendering.DebugUI.Table;
-using Leaderboard;
 using System.Runtime.CompilerServices;
-using static Player;
-using Microsoft.AspNetCore.SignalR.Client;
 
 public abstract class AuthMenu : Menu
 {

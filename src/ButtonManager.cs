@@ -1,5 +1,4 @@
 using System.Data.Common;
-using Unity.IO.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -12,10 +12,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using static VisibleCar;
+using AssemblyCSharp;
 
 
 

@@ -237,7 +237,7 @@ public class GameCar : VisibleCar
     public static void GlobalMove(
         int target_x,
         int target_y,
-        bool isGoalField,
+        bool isGoalField = false,
         bool isUndoOrRedo = false)
     {
         timeFromStartMove = 0;

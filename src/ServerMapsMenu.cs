@@ -25,6 +25,13 @@ public class LevelToListViewModel
     public bool IsPlayed { get; set; }
 }
 
+public class LevelViewModel
+{
+    public string Id { get; set; }
+    public string Name { get; set; }
+    public string Content { get; set; }
+}
+
 /// <summary>
 /// The constructor builds the on-screen button. It also adds a second ServerLevelButton component
 /// to that button and copies button, Entity and level into it. Clicks go through that component,

@@ -1,7 +1,6 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static UnityEngine.EventSystems.EventTrigger;
 using System.Net.Http;
 using Newtonsoft.Json;
 using UnityEngine.EventSystems;
