@@ -182,6 +182,11 @@ static class Program
 
     static void Click(GameObject target)
     {
+        if (!OnScreen(target))
+        {
+            Console.WriteLine("not on screen: " + target.name);
+            return;
+        }
         var pointer = new PointerEventData(EventSystem.current);
         foreach (var handler in target.GetComponents<IPointerEnterHandler>())
         {

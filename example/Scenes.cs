@@ -51,7 +51,12 @@ static class Scenes
 
     static GameObject Input(string name, GameObject parent)
     {
-        return Obj(name, parent, typeof(Image), typeof(TMP_InputField));
+        var go = Obj(name, parent, typeof(Image), typeof(TMP_InputField));
+        if (name.Contains("assword"))
+        {
+            go.GetComponent<TMP_InputField>().contentType = TMP_InputField.ContentType.Password;
+        }
+        return go;
     }
 
     static GameObject Toggle(string name, GameObject parent)

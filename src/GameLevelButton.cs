@@ -13,8 +13,7 @@ using TMPro;
 public class GameLevelButton : LevelButtonClass, IPointerDownHandler
 {
     /// <summary>
-    /// Shared by all buttons and set by each Initialize, so Win and LevelSetFromFile need at least
-    /// one button initialized first on WebGL.
+    /// Shared by all buttons, set by LevelSetFromFile and each Initialize; Win uses the one set last.
     /// </summary>
     private static MainMenu mainMenu;
 
@@ -102,6 +101,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
         {
             if (Application.platform == RuntimePlatform.WebGLPlayer)
             {
+                mainMenu = GameObject.Find("Canvas").transform.Find("Main Menu").GetComponent<MainMenu>();
                 string levelid = mainMenu.storage.LoadData("actLevel");
 
                 // No saved value means a fresh player starting at level 1.
