@@ -51,11 +51,15 @@ public class LoginMenu : AuthMenu
         base.Start();
 
         // The shared client is configured here, after the base Start, so nothing should send
-        // through AuthClient before this menu has started.
-        AuthClient.Timeout = TimeSpan.FromSeconds(45);
-        AuthClient.BaseAddress = new Uri(ApiClient.baseUrl);
-        AuthClient.DefaultRequestHeaders.Accept.Clear();
-        AuthClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        // through AuthClient before this menu has started. It is static and refuses changes once it
+        // has sent a request, so only the first start of the menu configures it.
+        if (AuthClient.BaseAddress == null)
+        {
+            AuthClient.Timeout = TimeSpan.FromSeconds(45);
+            AuthClient.BaseAddress = new Uri(ApiClient.baseUrl);
+            AuthClient.DefaultRequestHeaders.Accept.Clear();
+            AuthClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        }
 
         DisAppear();
     }
