@@ -327,7 +327,7 @@ public class ServerMapsMenu : Menu
 
         using (UnityWebRequest www = UnityWebRequest.Get(ApiClient.baseUrl + @"/level/getlevels/" + keyword))
         {
-            www.SetRequestHeader("Authorization", "Bearer " + LoginMenu.Token.Token);
+            if (LoginMenu.isLoggedIn) { www.SetRequestHeader("Authorization", "Bearer " + LoginMenu.Token.Token); }
 
             yield return www.SendWebRequest();
 

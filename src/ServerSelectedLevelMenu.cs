@@ -242,14 +242,14 @@ public class ServerSelectedLevelMenu : SelectedLevelMenu
     {
         using (UnityWebRequest www = UnityWebRequest.Get(ApiClient.baseUrl + "/level/" + ServerSelectedButton.level.Id))
         {
-            www.SetRequestHeader("Authorization", "Bearer " + LoginMenu.Token.Token);
+            if (LoginMenu.isLoggedIn) { www.SetRequestHeader("Authorization", "Bearer " + LoginMenu.Token.Token); }
             yield return www.SendWebRequest();
             if (www.result == UnityWebRequest.Result.Success)
             {
-                // This path unescapes but does not strip the surrounding characters the HttpClient
-                // path removes.
+                // Unescaped and stripped of the surrounding quotes, as the HttpClient path does.
                 string content = www.downloadHandler.text;
                 content = content.Replace("\\n", "\n").Replace("\\t", "\t");
+                content = content.Substring(1, content.Length - 2);
 
                 callback.Invoke(content);
             }
