@@ -79,7 +79,7 @@ static class Program
             }
             else if (commands.TryTake(out string command))
             {
-                if (!Apply(command.Trim()))
+                if (!Apply(command.TrimEnd('\r')))
                 {
                     break;
                 }

@@ -848,6 +848,8 @@ public class CarManager : MonoBehaviour
         // saved maps, the number is 16.
         int num = MapMenu.maxButtonPerPage + mapCount + 1;
         FileName = $"{LevelName}_level {(num).ToString()}.txt";
+        // Browser storage keys the level by its number.
+        level = num;
         Save(stepNumber);
         isSaved = true;
         SaveMenuDisAppear();
