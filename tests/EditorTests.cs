@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Api;
 using Xunit;
+using static Game;
 
 public class EditorTests
 {
@@ -34,58 +34,6 @@ public class EditorTests
         return parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray();
     }
 
-    static string[] Screens(string output)
-    {
-        return output.Split("== ").Skip(1).ToArray();
-    }
-
-    static string Board(string screen)
-    {
-        return string.Join("\n", screen.Split('\n').Where(l => Regex.IsMatch(l, "^[0-5] ")).Select(l => l.TrimEnd()));
-    }
-
-    // Prints the screen now and returns it once fully read.
-    static string Show(Game game)
-    {
-        int count = Regex.Matches(game.Output, "== ").Count;
-        game.Send("show");
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (Regex.Matches(game.Output, "== ").Count == count && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(50);
-        }
-        int length;
-        do
-        {
-            length = game.Output.Length;
-            Thread.Sleep(200);
-        }
-        while (game.Output.Length != length);
-        return Screens(game.Output).LastOrDefault() ?? "";
-    }
-
-    static string ShowWhen(Game game, string text, int seconds = 60)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        string screen;
-        while (!(screen = Show(game)).Contains(text) && DateTime.UtcNow < deadline)
-        {
-            game.Send("wait 1");
-        }
-        return screen;
-    }
-
-    static string Data(params (string name, string content)[] files)
-    {
-        string data = Path.Combine(Path.GetTempPath(), "cargame-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(data, "MyLevels"));
-        foreach (var (name, content) in files)
-        {
-            File.WriteAllText(Path.Combine(data, "MyLevels", name), content);
-        }
-        return data;
-    }
-
     static string[] Levels(Game game)
     {
         return Directory.GetFiles(Path.Combine(game.Data, "MyLevels")).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray();
@@ -95,19 +43,16 @@ public class EditorTests
     public void J8_GenerateLevel()
     {
         using var game = new Game();
-        game.Send("click Canvas/Main Menu/Generate");
-        string first = ShowWhen(game, "Optimal moves:\\n");
+        string first = game.Until("Optimal moves:\\n", "click Canvas/Main Menu/Generate");
         Assert.Contains("text Canvas/LevelName/Text: Generated level", first);
         Assert.Matches(@"Optimal moves:\\n\d+", first);
         Assert.Contains("R R", Board(first));
 
-        game.Send("click Canvas/PlayButtons/Regenerate", "wait 1");
-        string second = ShowWhen(game, "Optimal moves:\\n");
+        string second = game.Until("Optimal moves:\\n", "click Canvas/PlayButtons/Regenerate", "wait 1");
         Assert.Contains("R R", Board(second));
         Assert.NotEqual(Board(first), Board(second));
 
-        game.Send("click Canvas/PlayButtons/Restart", "wait 1");
-        string again = ShowWhen(game, "Optimal moves:\\n");
+        string again = game.Until("Optimal moves:\\n", "click Canvas/PlayButtons/Restart", "wait 1");
         Assert.Equal(Board(second), Board(again));
         Assert.Equal(Regex.Match(second, @"Optimal moves:\\n\d+").Value, Regex.Match(again, @"Optimal moves:\\n\d+").Value);
         Assert.DoesNotContain("Exception", game.Output);
@@ -117,23 +62,19 @@ public class EditorTests
     public void J9_SaveGeneratedLevel()
     {
         using var game = new Game();
-        game.Send("click Canvas/Main Menu/Generate");
-        string screen = ShowWhen(game, "Optimal moves:\\n");
+        string screen = game.Until("Optimal moves:\\n", "click Canvas/Main Menu/Generate");
         string moves = Regex.Match(screen, @"Optimal moves:\\n(\d+)").Groups[1].Value;
-        game.Send("click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = gen", "click Canvas/PlayButtons/Save_menu/OK", "wait 0.2");
-        Assert.Contains(Ok + "You have successfully saved the level", Show(game));
+        Assert.Contains(Ok + "You have successfully saved the level", game.Show("click Canvas/PlayButtons/Save",
+            "type Canvas/PlayButtons/Save_menu/Input = gen", "click Canvas/PlayButtons/Save_menu/OK", "wait 0.2"));
         Assert.Equal(new[] { "gen_level 41.txt" }, Levels(game));
         string[] lines = File.ReadAllLines(Path.Combine(game.Data, "MyLevels", "gen_level 41.txt"));
         Assert.Equal(moves, lines[0]);
         Assert.Equal(6, lines.Skip(1).Count(l => l.Split('\t').Length == 6));
 
-        game.Send("click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Save", "wait 0.2");
-        Assert.Contains(Ok + "The level is already saved", Show(game));
+        Assert.Contains(Ok + "The level is already saved", game.Show("click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Save", "wait 0.2"));
 
-        game.Send("click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Regenerate", "wait 1");
-        ShowWhen(game, "Optimal moves:\\n");
-        game.Send("click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = gen2", "key Return", "wait 0.2");
-        Assert.Contains(Ok + "You have successfully saved the level", Show(game));
+        game.Until("Optimal moves:\\n", "click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Regenerate", "wait 1");
+        Assert.Contains(Ok + "You have successfully saved the level", game.Show("click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = gen2", "key Return", "wait 0.2"));
         Assert.Equal(new[] { "gen2_level 42.txt", "gen_level 41.txt" }, Levels(game));
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -141,8 +82,8 @@ public class EditorTests
     [Fact]
     public void J10_OwnLevelsList()
     {
-        var files = Enumerable.Range(1, 21).Select(i => ($"L{i}_level {40 + i}.txt", Dummy)).ToArray();
-        using var game = new Game(data: Data(files));
+        var files = Enumerable.Range(1, 21).Select(i => ($"MyLevels/L{i}_level {40 + i}.txt", Dummy)).ToArray();
+        using var game = new Game(data: Folder(files));
         string output = game.Run("click Canvas/Main Menu/My levels", "wait 0.5", "show",
             "click Canvas/My Maps Menu/Next", "wait 0.2", "show", "click Canvas/My Maps Menu/Previous", "wait 0.2", "show");
         var s = Screens(output);
@@ -173,7 +114,7 @@ public class EditorTests
             "type Canvas/My Maps Menu/NewMap_menu/Name_input = mine", "key Return", "wait 1", "show");
         var s = Screens(output);
         Assert.Contains("text Canvas/My Maps Menu/level_+ 41/Text: +", s[0]);
-        Assert.StartsWith("Game ==", s[1]);
+        Assert.StartsWith("== Game ==", s[1]);
         Assert.DoesNotMatch("[a-zR+*]", Board(s[1]).Replace("|", ""));
         Assert.Contains("text Canvas/LevelName/Text: mine", s[1]);
         Assert.Contains("button " + Feature + "Check: interactable", s[1]);
@@ -232,24 +173,20 @@ public class EditorTests
         }
         using var game = new Game($"--api {api.Url}");
         string file = Path.Combine(game.Data, "MyLevels", "mine_level 41.txt");
-        game.Send("click Canvas/Main Menu/Account", "wait 1", "click Canvas/ProfileMenu/Login", "wait 1",
-            "type Canvas/LoginMenu/userNameInput = bob", "type Canvas/LoginMenu/password = Secret1!", "click Canvas/LoginMenu/Login", "wait 1");
-        Assert.Contains("You have successfully logged in.", Show(game));
-        game.Send(Cmds("click Canvas/OkMenu/OkButton", NewLevel("mine"), "click " + Feature + "Save", "wait 0.5"));
-        Assert.Contains(Ok + "You cannot save the level because it is not playable", Show(game));
+        Assert.Contains("You have successfully logged in.", game.Show("click Canvas/Main Menu/Account", "wait 1", "click Canvas/ProfileMenu/Login", "wait 1",
+            "type Canvas/LoginMenu/userNameInput = bob", "type Canvas/LoginMenu/password = Secret1!", "click Canvas/LoginMenu/Login", "wait 1"));
+        Assert.Contains(Ok + "You cannot save the level because it is not playable", game.Show(Cmds("click Canvas/OkMenu/OkButton", NewLevel("mine"), "click " + Feature + "Save", "wait 0.5")));
         Assert.False(File.Exists(file));
 
-        game.Send(Cmds("click Canvas/OkMenu/Button", Playable, "click " + Feature + "Save", "wait 0.5"));
-        Assert.Contains("button Canvas/BuildButtons/AskUploadMenu/No: interactable", Show(game));
+        Assert.Contains("button Canvas/BuildButtons/AskUploadMenu/No: interactable", game.Show(Cmds("click Canvas/OkMenu/Button", Playable, "click " + Feature + "Save", "wait 0.5")));
         Assert.Equal("2", File.ReadAllLines(file)[0]);
         Assert.Equal("rc-r\t0\t0\tbc-u\t0\t0", File.ReadAllLines(file)[4]);
-        game.Send("click Canvas/BuildButtons/AskUploadMenu/No", "wait 0.1");
-        string screen = Show(game);
+        string screen = game.Show("click Canvas/BuildButtons/AskUploadMenu/No", "wait 0.1");
         Assert.Contains(Ok + "You have successfully saved the level", screen);
         Assert.DoesNotContain("AskUploadMenu", screen);
 
-        game.Send("click Canvas/OkMenu/Button", "click " + Feature + "Save", "wait 0.2", "click Canvas/BuildButtons/AskUploadMenu/Yes", "wait 1");
-        Assert.Contains(Ok + "You have successfully saved the level", Show(game));
+        Assert.Contains(Ok + "You have successfully saved the level", game.Show("click Canvas/OkMenu/Button",
+            "click " + Feature + "Save", "wait 0.2", "click Canvas/BuildButtons/AskUploadMenu/Yes", "wait 1"));
         lock (api.Store.Sync)
         {
             var level = Assert.Single(api.Store.Levels);
@@ -278,7 +215,7 @@ public class EditorTests
         Assert.Equal(Board(s[0]), Board(s[1]));
         Assert.Contains("button " + Feature + "Check: interactable", s[2]);
         Assert.Equal(Board(s[0]), Board(s[2]));
-        Assert.StartsWith("Menu 3D ==", s[3]);
+        Assert.StartsWith("== Menu 3D ==", s[3]);
         Assert.Contains("button Canvas/My Maps Menu/level_mine 41: interactable", s[3]);
         Assert.Contains("button Canvas/My Maps Menu/level_mine 41: interactable", s[4]);
         Assert.Contains("button Canvas/My Maps Menu/level_mine 41: interactable", s[5]);
@@ -290,7 +227,7 @@ public class EditorTests
     [Fact]
     public void J16_OwnLevelActions()
     {
-        using var game = new Game(data: Data(("a_level 41.txt", Dummy), ("b_level 42.txt", Dummy), ("c_level 43.txt", Dummy)));
+        using var game = new Game(data: Folder(("MyLevels/a_level 41.txt", Dummy), ("MyLevels/b_level 42.txt", Dummy), ("MyLevels/c_level 43.txt", Dummy)));
         const string Menu = "Canvas/My Maps Menu/";
         string output = game.Run("click Canvas/Main Menu/My levels", "wait 0.5", "click " + Menu + "level_b 42", "show",
             "click " + Menu + "Button_menu/Play", "wait 1", "show", "click Canvas/PlayButtons/Exit", "wait 1",

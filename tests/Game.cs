@@ -3,8 +3,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Xunit;
 
 sealed class Game : IDisposable
 {
@@ -14,7 +17,7 @@ sealed class Game : IDisposable
 
     public Game(string args = "", string data = null)
     {
-        Data = data ?? Path.Combine(Path.GetTempPath(), "cargame-" + Guid.NewGuid().ToString("N"));
+        Data = data ?? Folder();
         var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "example.dll")}\" --data \"{Data}\" {args}")
         {
             RedirectStandardInput = true,
@@ -62,6 +65,58 @@ sealed class Game : IDisposable
         process.WaitForExit(120_000);
         process.WaitForExit();
         return Output;
+    }
+
+    // Sends the lines and two shows; returns the first show, complete once the second begins.
+    public string Show(params string[] lines)
+    {
+        int count = Screens(Output).Length;
+        Send(lines.Concat(new[] { "show", "show" }).ToArray());
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (Screens(Output).Length < count + 2)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "no show printed:\n" + Output);
+            Thread.Sleep(20);
+        }
+        return Screens(Output)[count];
+    }
+
+    // Shows after the lines, then after short waits, until the screen holds text.
+    public string Until(string text, params string[] lines)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        var screen = Show(lines);
+        while (!screen.Contains(text) && DateTime.UtcNow < deadline)
+        {
+            screen = Show("wait 0.5");
+        }
+        Assert.Contains(text, screen);
+        return screen;
+    }
+
+    // The shows printed in output, each from its "== scene ==" line.
+    public static string[] Screens(string output)
+    {
+        return Regex.Split(output, "(?m)^(?=== )").Where(x => x.StartsWith("== ")).ToArray();
+    }
+
+    // The board rows of a screen, trimmed.
+    public static string Board(string screen)
+    {
+        return string.Join("\n", screen.Split('\n').Where(x => Regex.IsMatch(x, @"^\d ")).Select(x => x.TrimEnd()));
+    }
+
+    // A fresh data folder holding the files, by paths relative to it.
+    public static string Folder(params (string path, string content)[] files)
+    {
+        var data = Path.Combine(Path.GetTempPath(), "cargame-" + Guid.NewGuid().ToString("N"));
+        foreach (var (path, content) in files)
+        {
+            var file = Path.Combine(data, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, content);
+        }
+        return data;
     }
 
     public void Dispose()

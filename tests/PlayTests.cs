@@ -4,10 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
-using System.Threading;
 using TMPro;
 using Xunit;
+using static Game;
 
 public class PlayTests
 {
@@ -20,42 +19,6 @@ public class PlayTests
         "2 R R . . . d | . . . . . . . . . .\n" +
         "1 e f . . g h\n" +
         "0 e f . . g h";
-
-    // Sends the lines and two shows; returns the first show, complete once the second begins.
-    static string Step(Game game, params string[] lines)
-    {
-        int count = Shows(game.Output).Count;
-        game.Send(lines.Concat(new[] { "show", "show" }).ToArray());
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (Shows(game.Output).Count < count + 2)
-        {
-            Assert.True(DateTime.UtcNow < deadline, "no show printed:\n" + game.Output);
-            Thread.Sleep(20);
-        }
-        return Shows(game.Output)[count];
-    }
-
-    // Steps on with short waits until the show holds text.
-    static string Until(Game game, string text, params string[] lines)
-    {
-        var show = Step(game, lines);
-        for (int i = 0; i < 30 && !show.Contains(text); i++)
-        {
-            show = Step(game, "wait 0.5");
-        }
-        Assert.Contains(text, show);
-        return show;
-    }
-
-    static List<string> Shows(string output)
-    {
-        return Regex.Split(output, @"(?m)^(?=== (?:Menu 3D|Game) ==)").Where(x => x.StartsWith("== ")).ToList();
-    }
-
-    static string Board(string show)
-    {
-        return string.Join("\n", show.Split('\n').Select(x => x.TrimEnd()).Where(x => Regex.IsMatch(x, @"^\d [.a-zR+*] ")));
-    }
 
     // The cells "x,y" holding mark, in reading order.
     static string Cells(string show, char mark)
@@ -84,24 +47,24 @@ public class PlayTests
     public void J1_MainMenuAndNavigation()
     {
         using var game = new Game();
-        var main = Step(game);
+        var main = game.Show();
         Assert.StartsWith("== Menu 3D ==", main);
         Assert.Contains("text Canvas/Main Menu/UserName/Text: Logged out", main);
         Assert.Contains("button Canvas/Main Menu/Quit: interactable", main);
 
-        var levels = Step(game, "click Canvas/Main Menu/Levels", "wait 0.5");
+        var levels = game.Show("click Canvas/Main Menu/Levels", "wait 0.5");
         Assert.Contains("button Canvas/Levels Menu/Level 1: interactable", levels);
         Assert.DoesNotContain("Canvas/Main Menu/", levels);
-        Assert.Contains("button Canvas/Main Menu/Levels: interactable", Step(game, "click Canvas/Levels Menu/Back", "wait 0.5"));
+        Assert.Contains("button Canvas/Main Menu/Levels: interactable", game.Show("click Canvas/Levels Menu/Back", "wait 0.5"));
 
-        var mine = Step(game, "click Canvas/Main Menu/My levels", "wait 0.5");
+        var mine = game.Show("click Canvas/Main Menu/My levels", "wait 0.5");
         Assert.Contains("button Canvas/My Maps Menu/Back: interactable", mine);
         Assert.DoesNotContain("Canvas/Main Menu/", mine);
-        Assert.Contains("button Canvas/Main Menu/Levels: interactable", Step(game, "click Canvas/My Maps Menu/Back", "wait 0.5"));
+        Assert.Contains("button Canvas/Main Menu/Levels: interactable", game.Show("click Canvas/My Maps Menu/Back", "wait 0.5"));
 
-        var account = Until(game, "button Canvas/ProfileMenu/Login: interactable", "click Canvas/Main Menu/Account", "wait 0.5");
+        var account = game.Until("button Canvas/ProfileMenu/Login: interactable", "click Canvas/Main Menu/Account", "wait 0.5");
         Assert.DoesNotContain("Canvas/Main Menu/", account);
-        var back = Step(game, "click Canvas/ProfileMenu/Back", "wait 0.5");
+        var back = game.Show("click Canvas/ProfileMenu/Back", "wait 0.5");
         Assert.Contains("text Canvas/Main Menu/UserName/Text: Logged out", back);
         Assert.DoesNotContain("Canvas/ProfileMenu/", back);
         NoException(game);
@@ -111,12 +74,12 @@ public class PlayTests
     public void J2_PlayBuiltInLevel()
     {
         using var game = new Game();
-        var menu = Step(game, "click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 2", "wait 0.5");
+        var menu = game.Show("click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 2", "wait 0.5");
         Assert.Contains("not interactable: Level 2", game.Output);
         Assert.StartsWith("== Menu 3D ==", menu);
         Assert.Contains("button Canvas/Levels Menu/Level 2: disabled", menu);
 
-        var level = Step(game, "click Canvas/Levels Menu/Level 1", "wait 1");
+        var level = game.Show("click Canvas/Levels Menu/Level 1", "wait 1");
         Assert.StartsWith("== Game ==", level);
         Assert.Equal(Level1Board, Board(level));
         Assert.Contains("text Canvas/LevelName/Text: Level 1", level);
@@ -129,22 +92,22 @@ public class PlayTests
     public void J3_MoveCars()
     {
         using var game = new Game();
-        Assert.Equal("", Cells(Step(game, Level1.Concat(new[] { "pick 1 3" }).ToArray()), '*'));
-        Assert.Equal("0,3 3,3", Cells(Step(game, "wait 0.2"), '*'));
-        var hover = Step(game, "hover 3 3", "wait 0.1");
+        Assert.Equal("", Cells(game.Show(Level1.Concat(new[] { "pick 1 3" }).ToArray()), '*'));
+        Assert.Equal("0,3 3,3", Cells(game.Show("wait 0.2"), '*'));
+        var hover = game.Show("hover 3 3", "wait 0.1");
         Assert.Equal("3,3", Cells(hover, '+'));
-        var moved = Step(game, "pick 3 3", "wait 0.8");
+        var moved = game.Show("pick 3 3", "wait 0.8");
         Assert.Equal("2,3 3,3", Cells(moved, 'c'));
         Assert.Contains("Your moves:\\n1", moved);
 
-        Assert.Equal("", Cells(Step(game, "pick 0 0", "wait 0.3"), '*'));
-        Assert.Equal("5,5 5,4", Cells(Step(game, "pick 5 2", "wait 0.2"), '*'));
-        Assert.Equal("", Cells(Step(game, "pick 2 0", "wait 0.1"), '*'));
-        var after = Step(game, "pick 5 5", "wait 0.8");
+        Assert.Equal("", Cells(game.Show("pick 0 0", "wait 0.3"), '*'));
+        Assert.Equal("5,5 5,4", Cells(game.Show("pick 5 2", "wait 0.2"), '*'));
+        Assert.Equal("", Cells(game.Show("pick 2 0", "wait 0.1"), '*'));
+        var after = game.Show("pick 5 5", "wait 0.8");
         Assert.Equal(Board(moved), Board(after));
-        Assert.Equal("5,5 5,4", Cells(Step(game, "pick 5 2", "wait 0.2"), '*'));
-        Assert.Equal("", Cells(Step(game, "rclick", "wait 0.1"), '*'));
-        var still = Step(game, "pick 5 5", "wait 0.8");
+        Assert.Equal("5,5 5,4", Cells(game.Show("pick 5 2", "wait 0.2"), '*'));
+        Assert.Equal("", Cells(game.Show("rclick", "wait 0.1"), '*'));
+        var still = game.Show("pick 5 5", "wait 0.8");
         Assert.Equal(Board(moved), Board(still));
         Assert.Contains("Your moves:\\n1", still);
         NoException(game);
@@ -154,15 +117,15 @@ public class PlayTests
     public void StepOptions_LightFreeCellsUpToBarriers()
     {
         using var game = new Game();
-        Step(game, Level1);
+        game.Show(Level1);
         // R: edge on the left, car d on the right; the exit lane stays dark.
-        Assert.Equal("2,2 3,2 4,2", Cells(Step(game, "pick 0 2", "wait 0.2"), '*'));
+        Assert.Equal("2,2 3,2 4,2", Cells(game.Show("pick 0 2", "wait 0.2"), '*'));
         // d: edge above, car h below.
-        Assert.Equal("5,5 5,4", Cells(Step(game, "pick 5 2", "wait 0.2"), '*'));
+        Assert.Equal("5,5 5,4", Cells(game.Show("pick 5 2", "wait 0.2"), '*'));
         // b: edge on the left, bus a on the right.
-        Assert.Equal("2,4 3,4", Cells(Step(game, "pick 0 4", "wait 0.2"), '*'));
+        Assert.Equal("2,4 3,4", Cells(game.Show("pick 0 4", "wait 0.2"), '*'));
         // a: edge above, car g below.
-        Assert.Equal("4,2", Cells(Step(game, "pick 4 5", "wait 0.2"), '*'));
+        Assert.Equal("4,2", Cells(game.Show("pick 4 5", "wait 0.2"), '*'));
         NoException(game);
     }
 
@@ -170,19 +133,19 @@ public class PlayTests
     public void J4_WinLevel()
     {
         using var game = new Game();
-        var driving = Step(game, Level1.Concat(new[] { "pick 5 2", "wait 0.2", "pick 5 5", "wait 0.8", "pick 0 2", "wait 0.2", "pick 6 2", "wait 3" }).ToArray());
+        var driving = game.Show(Level1.Concat(new[] { "pick 5 2", "wait 0.2", "pick 5 5", "wait 0.8", "pick 0 2", "wait 0.2", "pick 6 2", "wait 3" }).ToArray());
         Assert.StartsWith("== Game ==", driving);
         Assert.Matches(@"^(\d+,2 ?){2}$", Cells(driving, 'R'));
         Assert.True(Cells(driving, 'R').Split(' ').All(x => int.Parse(x.Split(',')[0]) >= 6), driving);
         Assert.Contains("Your moves:\\n2", driving);
         Assert.False(File.Exists(Path.Combine(game.Data, "levelState.txt")));
 
-        var menu = Step(game, "wait 3");
+        var menu = game.Show("wait 3");
         Assert.StartsWith("== Menu 3D ==", menu);
         Assert.Contains("button Canvas/Levels Menu/Level 2: disabled", menu);
         Assert.Equal("2", File.ReadAllText(Path.Combine(game.Data, "levelState.txt")).Trim());
 
-        var level2 = Step(game, "wait 3.5", "click Canvas/Levels Menu/Level 2", "wait 1");
+        var level2 = game.Show("wait 3.5", "click Canvas/Levels Menu/Level 2", "wait 1");
         Assert.StartsWith("== Game ==", level2);
         Assert.Contains("text Canvas/LevelName/Text: Level 2", level2);
         Assert.Contains("Optimal moves:\\n4", level2);
@@ -193,14 +156,14 @@ public class PlayTests
     public void J5_UndoRedo()
     {
         using var game = new Game();
-        var first = Step(game, Level1.Concat(new[] { "pick 1 3", "wait 0.2", "pick 3 3", "wait 0.8" }).ToArray());
-        var second = Step(game, "pick 5 2", "wait 0.2", "pick 5 5", "wait 0.8");
+        var first = game.Show(Level1.Concat(new[] { "pick 1 3", "wait 0.2", "pick 3 3", "wait 0.8" }).ToArray());
+        var second = game.Show("pick 5 2", "wait 0.2", "pick 5 5", "wait 0.8");
         Assert.Contains("Your moves:\\n2", second);
         var expected = new[] { (Board(first), 1), (Level1Board, 0), (Level1Board, 0), (Board(first), 1), (Board(second), 2), (Board(second), 2) };
         var clicks = new[] { "Undo", "Undo", "Undo", "Redo", "Redo", "Redo" };
         for (int i = 0; i < clicks.Length; i++)
         {
-            var show = Step(game, "click Canvas/PlayButtons/" + clicks[i], "wait 0.8");
+            var show = game.Show("click Canvas/PlayButtons/" + clicks[i], "wait 0.8");
             Assert.Equal(expected[i].Item1, Board(show));
             Assert.Contains($"Your moves:\\n{expected[i].Item2}", show);
         }
@@ -210,20 +173,17 @@ public class PlayTests
     [Fact]
     public void J6_Help()
     {
-        var data = Path.Combine(Path.GetTempPath(), "cargame-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(data);
-        File.WriteAllText(Path.Combine(data, "levelState.txt"), "2");
-        using var game = new Game(data: data);
-        var previous = Step(game, "click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 2", "wait 1");
+        using var game = new Game(data: Folder(("levelState.txt", "2")));
+        var previous = game.Show("click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 2", "wait 1");
         Assert.Contains("Optimal moves:\\n4", previous);
         for (int move = 1; move <= 4; move++)
         {
-            var show = Until(game, $"Your moves:\\n{move}", "click Canvas/PlayButtons/Help", "wait 1");
+            var show = game.Until($"Your moves:\\n{move}", "click Canvas/PlayButtons/Help", "wait 1");
             Assert.NotEqual(Board(previous), Board(show));
             Assert.Equal(move < 4 ? "0,2 1,2" : "2,2 3,2", Cells(show, 'R'));
             previous = show;
         }
-        var gone = Step(game, "wait 2");
+        var gone = game.Show("wait 2");
         Assert.True(Cells(gone, 'R').Split(' ').All(x => int.Parse(x.Split(',')[0]) >= 6), gone);
         NoException(game);
     }
@@ -232,15 +192,15 @@ public class PlayTests
     public void J7_RestartAndExit()
     {
         using var game = new Game();
-        var moved = Step(game, Level1.Concat(new[] { "pick 1 3", "wait 0.2", "pick 3 3", "wait 0.8" }).ToArray());
+        var moved = game.Show(Level1.Concat(new[] { "pick 1 3", "wait 0.2", "pick 3 3", "wait 0.8" }).ToArray());
         Assert.NotEqual(Level1Board, Board(moved));
 
-        var restarted = Step(game, "click Canvas/PlayButtons/Restart", "wait 1");
+        var restarted = game.Show("click Canvas/PlayButtons/Restart", "wait 1");
         Assert.Equal(Level1Board, Board(restarted));
         Assert.Contains("text Canvas/LevelName/Text: Level 1", restarted);
         Assert.Contains("Your moves:\\n0", restarted);
 
-        var menu = Step(game, "click Canvas/PlayButtons/Exit", "wait 1");
+        var menu = game.Show("click Canvas/PlayButtons/Exit", "wait 1");
         Assert.StartsWith("== Menu 3D ==", menu);
         Assert.Contains("button Canvas/Levels Menu/Level 1: interactable", menu);
         Assert.DoesNotContain("Canvas/Main Menu/", menu);
@@ -251,12 +211,12 @@ public class PlayTests
     public void J27_Quit()
     {
         using var game = new Game();
-        Step(game);
+        game.Show();
         var clock = Stopwatch.StartNew();
         game.Send("click Canvas/Main Menu/Quit", "wait 1", "show");
         var output = game.WaitFor("\u0001never", 20);
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), "the program did not end");
-        Assert.Equal(2, Shows(output).Count);
+        Assert.Equal(2, Screens(output).Length);
         Assert.DoesNotContain("Exception", output);
     }
 

@@ -58,37 +58,10 @@ public class ServerTests
         return code;
     }
 
-    // Sends the commands, then shows the screen (the output of one show, once settled) until it holds text.
-    static string Until(Game game, string text, params string[] commands)
-    {
-        game.Send(commands);
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        string screen;
-        do
-        {
-            int from = game.Output.Length;
-            game.Send("show");
-            screen = "";
-            for (int i = 0; i < 200; i++)
-            {
-                Thread.Sleep(60);
-                string now = game.Output.Substring(from);
-                if (now.Contains("== ") && now == screen)
-                {
-                    break;
-                }
-                screen = now;
-            }
-        }
-        while (!screen.Contains(text) && DateTime.UtcNow < deadline);
-        Assert.True(screen.Contains(text), $"no \"{text}\" in:\n{screen}");
-        return screen;
-    }
-
     static void LogIn(Game game, string name, string password)
     {
-        Until(game, "input Canvas/LoginMenu/userNameInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
-        Until(game, "You have successfully logged in.", $"type Canvas/LoginMenu/userNameInput = {name}", $"type Canvas/LoginMenu/password = {password}", "click Canvas/LoginMenu/Login");
+        game.Until("input Canvas/LoginMenu/userNameInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
+        game.Until("You have successfully logged in.", $"type Canvas/LoginMenu/userNameInput = {name}", $"type Canvas/LoginMenu/password = {password}", "click Canvas/LoginMenu/Login");
         game.Send(Ok);
     }
 
@@ -111,37 +84,37 @@ public class ServerTests
         using var game = new Game($"--api {api.Url}");
         LogIn(game, "owner", "pw1");
 
-        string screen = Until(game, "owner -- Lvl 21", "click Canvas/Main Menu/Server levels");
+        string screen = game.Until("owner -- Lvl 21", "click Canvas/Main Menu/Server levels");
         Assert.Equal(21, Buttons(screen));
         Assert.Contains($"text {Menu}level_Lvl 01 0/Text: owner -- Lvl 01", screen);
-        screen = Until(game, "other -- Special", $"click {Menu}Next");
+        screen = game.Until("other -- Special", $"click {Menu}Next");
         Assert.Equal(1, Buttons(screen));
-        screen = Until(game, "owner -- Lvl 01", $"click {Menu}Previous");
+        screen = game.Until("owner -- Lvl 01", $"click {Menu}Previous");
         Assert.Equal(21, Buttons(screen));
-        screen = Until(game, $"{Menu}level_Special 0/Text: other -- Special", $"type {Menu}Searcher = spec");
+        screen = game.Until($"{Menu}level_Special 0/Text: other -- Special", $"type {Menu}Searcher = spec");
         Assert.Equal(1, Buttons(screen));
 
-        screen = Until(game, $"text {Panel}Name: other -- Special", $"click {Menu}level_Special 0");
+        screen = game.Until($"text {Panel}Name: other -- Special", $"click {Menu}level_Special 0");
         Assert.Contains($"image {Panel}Ratings/Star5: halfStar", screen);
         Assert.DoesNotContain($"{Panel}Build", screen);
         Assert.DoesNotContain($"{Panel}Ban", screen);
         game.Send($"click {Panel}Back");
-        Until(game, $"{Menu}level_Lvl 07 0/", $"type {Menu}Searcher = Lvl 07");
-        screen = Until(game, $"text {Panel}Name: owner -- Lvl 07", $"click {Menu}level_Lvl 07 0");
+        game.Until($"{Menu}level_Lvl 07 0/", $"type {Menu}Searcher = Lvl 07");
+        screen = game.Until($"text {Panel}Name: owner -- Lvl 07", $"click {Menu}level_Lvl 07 0");
         Assert.Contains($"button {Panel}Build: interactable", screen);
         Assert.Contains($"button {Panel}Delete: interactable", screen);
         Assert.Contains($"button {Panel}Rename: interactable", screen);
         Assert.DoesNotContain($"{Panel}Ban", screen);
-        screen = Until(game, "Optimal moves:\\n2", $"click {Panel}Play");
+        screen = game.Until("Optimal moves:\\n2", $"click {Panel}Play");
         Assert.Contains("2 R R . . . d | ", screen);
         Assert.Contains("text Canvas/LevelName/Text: Lvl 07", screen);
 
-        Until(game, "input " + Menu + "Searcher", "click Canvas/PlayButtons/Exit");
+        game.Until("input " + Menu + "Searcher", "click Canvas/PlayButtons/Exit");
         game.Send($"click {Menu}Back", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Logout", Ok, "click Canvas/ProfileMenu/Back");
         LogIn(game, "admin", "pw2");
-        Until(game, "owner -- Lvl 21", "click Canvas/Main Menu/Server levels");
-        Until(game, "other -- Special", $"click {Menu}Next");
-        screen = Until(game, $"text {Panel}Name: other -- Special", $"click {Menu}level_Special 21");
+        game.Until("owner -- Lvl 21", "click Canvas/Main Menu/Server levels");
+        game.Until("other -- Special", $"click {Menu}Next");
+        screen = game.Until($"text {Panel}Name: other -- Special", $"click {Menu}level_Special 21");
         Assert.Contains($"button {Panel}Build: interactable", screen);
         Assert.Contains($"button {Panel}Ban: interactable", screen);
         Assert.DoesNotContain("Exception", game.Output);
@@ -157,10 +130,10 @@ public class ServerTests
         LogIn(game, "rater", "pw1");
         for (int round = 0; round < 2; round++)
         {
-            Until(game, "owner -- Easy", "click Canvas/Main Menu/Server levels");
-            Until(game, "== Game ==", $"click {Menu}level_Easy 0", $"click {Panel}Play");
-            Until(game, "button Canvas/RatingMenu/Star4", WinLevel1);
-            Until(game, $"input {Menu}Searcher", round == 0 ? "click Canvas/RatingMenu/Skip" : "click Canvas/RatingMenu/Star4");
+            game.Until("owner -- Easy", "click Canvas/Main Menu/Server levels");
+            game.Until("== Game ==", $"click {Menu}level_Easy 0", $"click {Panel}Play");
+            game.Until("button Canvas/RatingMenu/Star4", WinLevel1);
+            game.Until($"input {Menu}Searcher", round == 0 ? "click Canvas/RatingMenu/Skip" : "click Canvas/RatingMenu/Star4");
             Assert.Equal(round == 0 ? "" : "rater=4", Read(api, s => string.Join(",", level.Ratings.Select(r => r.Key + "=" + r.Value))));
             game.Send($"click {Menu}Back");
         }
@@ -173,11 +146,11 @@ public class ServerTests
         using var api = Server();
         AddUser(api, "ann", "secret1");
         using var game = new Game($"--api {api.Url}");
-        Until(game, "input Canvas/LoginMenu/userNameInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
-        Until(game, "Login failed:\\n- Wrong user name or password.", "type Canvas/LoginMenu/userNameInput = ann", "type Canvas/LoginMenu/password = wrong", "click Canvas/LoginMenu/Login");
-        string screen = Until(game, "You have successfully logged in.", Ok, "type Canvas/LoginMenu/password = secret1", "click Canvas/LoginMenu/Login");
+        game.Until("input Canvas/LoginMenu/userNameInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
+        game.Until("Login failed:\\n- Wrong user name or password.", "type Canvas/LoginMenu/userNameInput = ann", "type Canvas/LoginMenu/password = wrong", "click Canvas/LoginMenu/Login");
+        string screen = game.Until("You have successfully logged in.", Ok, "type Canvas/LoginMenu/password = secret1", "click Canvas/LoginMenu/Login");
         Assert.Contains("text Canvas/Main Menu/UserName/Text: ann", screen);
-        screen = Until(game, "You have successfully logged out.", Ok, "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Logout");
+        screen = game.Until("You have successfully logged out.", Ok, "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Logout");
         Assert.Contains("text Canvas/ProfileMenu/UserName/Text: Logged out", screen);
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -189,17 +162,17 @@ public class ServerTests
         const string R = "Canvas/RegisterMenu/";
         using var api = Server();
         using var game = new Game($"--api {api.Url}");
-        Until(game, $"input {R}emailInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Register");
-        Until(game, "text Canvas/OkMenu/Scroll View/Viewport/Content/Text: Privacy Policy", $"click {R}Privacy");
-        Until(game, "text Canvas/OkMenu/Scroll View/Viewport/Content/Text: Terms of Service", Ok, $"click {R}Terms os Service");
-        Until(game, "You cannot register without accepting the Terms of Service and Privacy Policy!", Ok, $"type {R}password = pw1", $"type {R}passwordConfirm = pw2", $"click {R}Register");
-        Until(game, "Username cannot be empty.", Ok, $"click {R}Accept things/Toggle", $"click {R}Register");
-        Until(game, "Email cannot be empty.", Ok, $"type {R}userNameInput = bob", $"click {R}Register");
-        Until(game, "Please enter your email address!", Ok, $"type {R}emailInput = bob.mail.example", $"click {R}Register");
-        Until(game, "Passwords do not match. Please try again!", Ok, $"type {R}emailInput = bob@mail.example", $"click {R}Register");
-        Until(game, $"input {R}EmailConfirmMenu/CodeInput", Ok, $"type {R}passwordConfirm = pw1", $"click {R}Register");
+        game.Until($"input {R}emailInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Register");
+        game.Until("text Canvas/OkMenu/Scroll View/Viewport/Content/Text: Privacy Policy", $"click {R}Privacy");
+        game.Until("text Canvas/OkMenu/Scroll View/Viewport/Content/Text: Terms of Service", Ok, $"click {R}Terms os Service");
+        game.Until("You cannot register without accepting the Terms of Service and Privacy Policy!", Ok, $"type {R}password = pw1", $"type {R}passwordConfirm = pw2", $"click {R}Register");
+        game.Until("Username cannot be empty.", Ok, $"click {R}Accept things/Toggle", $"click {R}Register");
+        game.Until("Email cannot be empty.", Ok, $"type {R}userNameInput = bob", $"click {R}Register");
+        game.Until("Please enter your email address!", Ok, $"type {R}emailInput = bob.mail.example", $"click {R}Register");
+        game.Until("Passwords do not match. Please try again!", Ok, $"type {R}emailInput = bob@mail.example", $"click {R}Register");
+        game.Until($"input {R}EmailConfirmMenu/CodeInput", Ok, $"type {R}passwordConfirm = pw1", $"click {R}Register");
         string code = Code(api, "bob@mail.example");
-        string screen = Until(game, "You have successfully registered.", $"type {R}EmailConfirmMenu/CodeInput = {code}", $"click {R}EmailConfirmMenu/Verify");
+        string screen = game.Until("You have successfully registered.", $"type {R}EmailConfirmMenu/CodeInput = {code}", $"click {R}EmailConfirmMenu/Verify");
         Assert.Contains("text Canvas/Main Menu/UserName/Text: bob", screen);
         Assert.True(Read(api, s => s.FindUser("bob").Confirmed));
         Assert.DoesNotContain("Exception", game.Output);
@@ -212,15 +185,15 @@ public class ServerTests
         using var api = Server();
         AddUser(api, "cat", "old1");
         using var game = new Game($"--api {api.Url}");
-        Until(game, $"input {L}userNameInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
-        Until(game, $"input {L}ForgotPasswordMenu1/EmailInput", $"click {L}Forgot password");
-        Until(game, "Email cannot be empty.", $"click {L}ForgotPasswordMenu1/Send");
-        Until(game, "Please enter your email address!", Ok, $"type {L}ForgotPasswordMenu1/EmailInput = cat.mail", $"click {L}ForgotPasswordMenu1/Send");
-        Until(game, $"input {L}ForgotPasswordMenu2/CodeInput", Ok, $"type {L}ForgotPasswordMenu1/EmailInput = cat@mail.example", $"click {L}ForgotPasswordMenu1/Send");
+        game.Until($"input {L}userNameInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
+        game.Until($"input {L}ForgotPasswordMenu1/EmailInput", $"click {L}Forgot password");
+        game.Until("Email cannot be empty.", $"click {L}ForgotPasswordMenu1/Send");
+        game.Until("Please enter your email address!", Ok, $"type {L}ForgotPasswordMenu1/EmailInput = cat.mail", $"click {L}ForgotPasswordMenu1/Send");
+        game.Until($"input {L}ForgotPasswordMenu2/CodeInput", Ok, $"type {L}ForgotPasswordMenu1/EmailInput = cat@mail.example", $"click {L}ForgotPasswordMenu1/Send");
         string code = Code(api, "cat@mail.example");
-        Until(game, "Passwords do not match. Please try again!", $"type {L}ForgotPasswordMenu2/CodeInput = {code}", $"type {L}ForgotPasswordMenu2/PasswordInput = new1",
+        game.Until("Passwords do not match. Please try again!", $"type {L}ForgotPasswordMenu2/CodeInput = {code}", $"type {L}ForgotPasswordMenu2/PasswordInput = new1",
             $"type {L}ForgotPasswordMenu2/PassworConfirmdInput = new2", $"click {L}ForgotPasswordMenu2/Finish");
-        string screen = Until(game, "You have successfully changed your password.", Ok, $"type {L}ForgotPasswordMenu2/PassworConfirmdInput = new1", $"click {L}ForgotPasswordMenu2/Finish");
+        string screen = game.Until("You have successfully changed your password.", Ok, $"type {L}ForgotPasswordMenu2/PassworConfirmdInput = new1", $"click {L}ForgotPasswordMenu2/Finish");
         Assert.Contains("text Canvas/Main Menu/UserName/Text: cat", screen);
         Assert.Equal("new1", Read(api, s => s.FindUser("cat").Password));
         Assert.DoesNotContain("Exception", game.Output);
@@ -235,13 +208,13 @@ public class ServerTests
         AddUser(api, "dan", "pw1");
         using var game = new Game($"--api {api.Url}");
         LogIn(game, "dan", "pw1");
-        Until(game, $"input {U}emailInput: dan@mail.example", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/UpdateEmail");
-        Until(game, "Please enter your email address!", $"type {U}emailInput = dan.mail", $"type {U}password = pw1", $"click {U}ChangeButton");
-        Until(game, "Emails do not match. Please try again!", Ok, $"type {U}emailInput = new@mail.example", $"click {U}ChangeButton");
-        Until(game, "text Canvas/Confirm_menu/Text: Do you want to change your email to new@mail.example?", Ok, $"type {U}emailConfirmInput = new@mail.example", $"click {U}ChangeButton");
-        Until(game, $"input {U}EmailConfirmMenu/CodeInput", "click Canvas/Confirm_menu/Yes");
+        game.Until($"input {U}emailInput: dan@mail.example", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/UpdateEmail");
+        game.Until("Please enter your email address!", $"type {U}emailInput = dan.mail", $"type {U}password = pw1", $"click {U}ChangeButton");
+        game.Until("Emails do not match. Please try again!", Ok, $"type {U}emailInput = new@mail.example", $"click {U}ChangeButton");
+        game.Until("text Canvas/Confirm_menu/Text: Do you want to change your email to new@mail.example?", Ok, $"type {U}emailConfirmInput = new@mail.example", $"click {U}ChangeButton");
+        game.Until($"input {U}EmailConfirmMenu/CodeInput", "click Canvas/Confirm_menu/Yes");
         string code = Code(api, "new@mail.example");
-        Until(game, "You have successfully changed your email.", $"type {U}EmailConfirmMenu/CodeInput = {code}", $"click {U}EmailConfirmMenu/Verify");
+        game.Until("You have successfully changed your email.", $"type {U}EmailConfirmMenu/CodeInput = {code}", $"click {U}EmailConfirmMenu/Verify");
         Assert.Equal("new@mail.example", Read(api, s => s.FindUser("dan").Email));
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -255,13 +228,13 @@ public class ServerTests
         AddUser(api, "eve", "pw1");
         using var game = new Game($"--api {api.Url}");
         LogIn(game, "eve", "pw1");
-        Until(game, $"input {P}newPassword", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/UpdatePassword");
-        Until(game, "Passwords do not match. Please try again!", $"type {P}newPassword = new1", $"type {P}newPasswordConfirm = new2", $"type {P}oldPassword = wrong", $"click {P}ChangeButton");
-        Until(game, Question, Ok, $"type {P}newPasswordConfirm = new1", $"click {P}ChangeButton");
-        Until(game, "Change password failed:\\n- Incorrect password.", "click Canvas/Confirm_menu/Yes");
+        game.Until($"input {P}newPassword", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/UpdatePassword");
+        game.Until("Passwords do not match. Please try again!", $"type {P}newPassword = new1", $"type {P}newPasswordConfirm = new2", $"type {P}oldPassword = wrong", $"click {P}ChangeButton");
+        game.Until(Question, Ok, $"type {P}newPasswordConfirm = new1", $"click {P}ChangeButton");
+        game.Until("Change password failed:\\n- Incorrect password.", "click Canvas/Confirm_menu/Yes");
         Assert.Equal("pw1", Read(api, s => s.FindUser("eve").Password));
-        Until(game, Question, Ok, $"type {P}oldPassword = pw1", $"click {P}ChangeButton");
-        Until(game, "You have successfully changed your password.", "click Canvas/Confirm_menu/Yes");
+        game.Until(Question, Ok, $"type {P}oldPassword = pw1", $"click {P}ChangeButton");
+        game.Until("You have successfully changed your password.", "click Canvas/Confirm_menu/Yes");
         Assert.Equal("new1", Read(api, s => s.FindUser("eve").Password));
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -273,9 +246,9 @@ public class ServerTests
         AddUser(api, "fay", "pw1");
         using var game = new Game($"--api {api.Url}");
         LogIn(game, "fay", "pw1");
-        Until(game, "input Canvas/DeleteMenu/PasswordInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/DeleteProfle");
-        Until(game, "text Canvas/Confirm_menu/Text: Do you want to delete your profile?", "type Canvas/DeleteMenu/PasswordInput = pw1", "click Canvas/DeleteMenu/Delete");
-        string screen = Until(game, "You have successfully deleted your profile.", "click Canvas/Confirm_menu/Yes");
+        game.Until("input Canvas/DeleteMenu/PasswordInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/DeleteProfle");
+        game.Until("text Canvas/Confirm_menu/Text: Do you want to delete your profile?", "type Canvas/DeleteMenu/PasswordInput = pw1", "click Canvas/DeleteMenu/Delete");
+        string screen = game.Until("You have successfully deleted your profile.", "click Canvas/Confirm_menu/Yes");
         Assert.Contains("text Canvas/Main Menu/UserName/Text: Logged out", screen);
         Assert.Null(Read(api, s => s.FindUser("fay")));
         Assert.DoesNotContain("Exception", game.Output);
@@ -286,9 +259,9 @@ public class ServerTests
     {
         const string Error = "Unable to connect to the server. Please check your internet connection or try again later!";
         using var game = new Game("--api http://127.0.0.1:1");
-        string screen = Until(game, Error, "click Canvas/Main Menu/Server levels");
+        string screen = game.Until(Error, "click Canvas/Main Menu/Server levels");
         Assert.DoesNotContain("Server Maps Menu/Searcher", screen);
-        screen = Until(game, Error, Ok, "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
+        screen = game.Until(Error, Ok, "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Login");
         Assert.DoesNotContain("LoginMenu/userNameInput", screen);
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -297,10 +270,10 @@ public class ServerTests
     public void J26_PvP()
     {
         using var game = new Game();
-        Until(game, "text Canvas/OkMenu/Scroll View/Viewport/Content/Text: PvP mode is currently under development.", "click Canvas/Main Menu/PvP");
-        string screen = Until(game, "button Canvas/Main Menu/FindMenu/Cancel: interactable", Ok, "click Canvas/Main Menu/Find opponent");
+        game.Until("text Canvas/OkMenu/Scroll View/Viewport/Content/Text: PvP mode is currently under development.", "click Canvas/Main Menu/PvP");
+        string screen = game.Until("button Canvas/Main Menu/FindMenu/Cancel: interactable", Ok, "click Canvas/Main Menu/Find opponent");
         Assert.Contains("button Canvas/Main Menu/Levels: disabled", screen);
-        screen = Until(game, "button Canvas/Main Menu/Levels: interactable", "click Canvas/Main Menu/FindMenu/Cancel");
+        screen = game.Until("button Canvas/Main Menu/Levels: interactable", "click Canvas/Main Menu/FindMenu/Cancel");
         Assert.DoesNotContain("FindMenu/Cancel", screen);
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -311,11 +284,11 @@ public class ServerTests
         using var api = Server();
         AddUser(api, "gus", "pw1");
         using var game = new Game($"--api {api.Url}");
-        Until(game, "input Canvas/RegisterMenu/emailInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Register");
-        Until(game, "You cannot register without accepting", "type Canvas/RegisterMenu/emailInput = x", "key Tab", "key Tab", "key Tab", "key Return");
-        Until(game, "input Canvas/LoginMenu/userNameInput", Ok, "click Canvas/RegisterMenu/Back", "click Canvas/ProfileMenu/Login");
-        Assert.DoesNotContain("logged in", Until(game, "== ", "type Canvas/LoginMenu/password = pw1", "type Canvas/LoginMenu/userNameInput = gus", "key Tab", "key Tab", "key Return", "wait 1"));
-        Until(game, "You have successfully logged in.", "key Tab", "key Tab", "key Return");
+        game.Until("input Canvas/RegisterMenu/emailInput", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Register");
+        game.Until("You cannot register without accepting", "type Canvas/RegisterMenu/emailInput = x", "key Tab", "key Tab", "key Tab", "key Return");
+        game.Until("input Canvas/LoginMenu/userNameInput", Ok, "click Canvas/RegisterMenu/Back", "click Canvas/ProfileMenu/Login");
+        Assert.DoesNotContain("logged in", game.Show("type Canvas/LoginMenu/password = pw1", "type Canvas/LoginMenu/userNameInput = gus", "key Tab", "key Tab", "key Return", "wait 1"));
+        game.Until("You have successfully logged in.", "key Tab", "key Tab", "key Return");
         Assert.DoesNotContain("Exception", game.Output);
     }
 
@@ -326,10 +299,10 @@ public class ServerTests
         AddUser(api, "hal", "pw1");
         using var game = new Game($"--api {api.Url} --platform WebGLPlayer");
         LogIn(game, "hal", "pw1");
-        Until(game, "Optimal moves", "click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 1");
-        Until(game, "button Canvas/Levels Menu/Back", "click Canvas/PlayButtons/Help", "wait 1", "click Canvas/PlayButtons/Help");
-        Until(game, "Optimal moves", "click Canvas/Levels Menu/Back", "click Canvas/Main Menu/Generate");
-        Until(game, "You have successfully saved the level", "click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = Mine", "click Canvas/PlayButtons/Save_menu/OK");
+        game.Until("Optimal moves", "click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 1");
+        game.Until("button Canvas/Levels Menu/Back", "click Canvas/PlayButtons/Help", "wait 1", "click Canvas/PlayButtons/Help");
+        game.Until("Optimal moves", "click Canvas/Levels Menu/Back", "click Canvas/Main Menu/Generate");
+        game.Until("You have successfully saved the level", "click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = Mine", "click Canvas/PlayButtons/Save_menu/OK");
         string json = File.ReadAllText(Path.Combine(game.Data, "PlayerPrefs.json"));
         var prefs = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
         Assert.Equal("2", prefs.GetValueOrDefault("actLevel"));
@@ -355,10 +328,10 @@ public class ServerTests
             AddLevel(api, "owner", c.rate, c.ratings);
         }
         using var game = new Game($"--api {api.Url}");
-        Until(game, "owner -- 4.5", "click Canvas/Main Menu/Server levels");
+        game.Until("owner -- 4.5", "click Canvas/Main Menu/Server levels");
         for (int i = 0; i < cases.Length; i++)
         {
-            string screen = Until(game, $"text {Panel}Ratings/Rate: {cases[i].rate}", $"click {Menu}level_{cases[i].rate} {i}");
+            string screen = game.Until($"text {Panel}Ratings/Rate: {cases[i].rate}", $"click {Menu}level_{cases[i].rate} {i}");
             var stars = Enumerable.Range(2, 4).Select(n => Regex.Match(screen, $"image {Panel}Ratings/Star{n}: (\\w+)").Groups[1].Value);
             Assert.Equal(cases[i].stars, string.Join(" ", stars));
             game.Send($"click {Panel}Back");
