@@ -294,6 +294,15 @@ static class Scenes
         }
     }
 
+    // An account screen: shown where menus appear, with its main menu field set.
+    static T AccountMenu<T>(string name, GameObject canvas, MainMenu mainMenu) where T : AuthMenu
+    {
+        var go = Obj(name, canvas, typeof(T));
+        go.transform.position = MenuPos;
+        Set(go.GetComponent<T>(), "mainMenu", mainMenu);
+        return go.GetComponent<T>();
+    }
+
     static GameObject PasswordToggle(GameObject parent)
     {
         return Toggle("ShowPasswordToggle", parent);
@@ -327,10 +336,8 @@ static class Scenes
         Button("Delete", delete, false, profileMenu, "DeleteConfirmMenu");
         Button("Cancel", delete, false, profileMenu, "DeleteMenuDisAppear");
 
-        var login = Obj("LoginMenu", canvas, typeof(LoginMenu));
-        login.transform.position = MenuPos;
-        var loginMenu = Comp<LoginMenu>(login);
-        Set(loginMenu, "mainMenu", mainMenu);
+        var loginMenu = AccountMenu<LoginMenu>("LoginMenu", canvas, mainMenu);
+        var login = loginMenu.gameObject;
         Input("userNameInput", login);
         Wire(Comp<TMP_InputField>(Input("password", login)).onEndEdit, loginMenu, "LoginEnter");
         PasswordToggle(login);
@@ -349,10 +356,8 @@ static class Scenes
         Button("Finish", forgot2, false, loginMenu, "SendCodeAndPassword");
         Button("Back", forgot2, false, loginMenu, "ForgotPasswordMenu2DisAppear");
 
-        var register = Obj("RegisterMenu", canvas, typeof(RegisterMenu));
-        register.transform.position = MenuPos;
-        var registerMenu = Comp<RegisterMenu>(register);
-        Set(registerMenu, "mainMenu", mainMenu);
+        var registerMenu = AccountMenu<RegisterMenu>("RegisterMenu", canvas, mainMenu);
+        var register = registerMenu.gameObject;
         Input("emailInput", register);
         Input("userNameInput", register);
         Input("password", register);
@@ -365,10 +370,8 @@ static class Scenes
         Button("Back", register, true, profileMenu, "RegisterBack");
         EmailConfirm(register, registerMenu);
 
-        var email = Obj("UpdateEmailMenu", canvas, typeof(UpdateEmailMenu));
-        email.transform.position = MenuPos;
-        var emailMenu = Comp<UpdateEmailMenu>(email);
-        Set(emailMenu, "mainMenu", mainMenu);
+        var emailMenu = AccountMenu<UpdateEmailMenu>("UpdateEmailMenu", canvas, mainMenu);
+        var email = emailMenu.gameObject;
         Text("Text", Obj("UserName", email));
         Input("emailInput", email);
         Input("emailConfirmInput", email);
@@ -378,10 +381,8 @@ static class Scenes
         Button("Back", email, true, profileMenu, "UpdateEmailBack");
         EmailConfirm(email, emailMenu);
 
-        var password = Obj("UpdatePasswordMenu", canvas, typeof(UpdatePasswordMenu));
-        password.transform.position = MenuPos;
-        var passwordMenu = Comp<UpdatePasswordMenu>(password);
-        Set(passwordMenu, "mainMenu", mainMenu);
+        var passwordMenu = AccountMenu<UpdatePasswordMenu>("UpdatePasswordMenu", canvas, mainMenu);
+        var password = passwordMenu.gameObject;
         Text("Text", Obj("UserName", password));
         Input("newPassword", password);
         Input("newPasswordConfirm", password);
