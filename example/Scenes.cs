@@ -299,8 +299,9 @@ static class Scenes
     {
         var go = Obj(name, canvas, typeof(T));
         go.transform.position = MenuPos;
-        Set(go.GetComponent<T>(), "mainMenu", mainMenu);
-        return go.GetComponent<T>();
+        var menu = go.GetComponent<T>();
+        Set(menu, "mainMenu", mainMenu);
+        return menu;
     }
 
     static GameObject PasswordToggle(GameObject parent)

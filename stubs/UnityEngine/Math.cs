@@ -1,6 +1,5 @@
 // Plain stand-in for the Unity engine: vectors, quaternions, colours, Mathf, rays and the raycast.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -15,7 +14,6 @@ namespace UnityEngine
             this.y = y;
         }
 
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -43,7 +41,6 @@ namespace UnityEngine
 
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Quaternion
@@ -134,7 +131,6 @@ namespace UnityEngine
             return d >= 359.9999 ? 0f : (float)d;
         }
 
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     public struct Color
@@ -165,7 +161,6 @@ namespace UnityEngine
 
         public static Color operator *(Color a, float d) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
 
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public static class Mathf

@@ -36,7 +36,6 @@ namespace UnityEngine
 
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
 
