@@ -47,7 +47,7 @@ public class ButtonManager : MonoBehaviour
 
     public void Restart() 
     {
-        if(!carManager.desktopGenerator.isDuringGeneration) 
+        if(!carManager.desktopGenerator.isDuringGeneration && !carManager.webGenerator.isDuringGeneration) 
         {
             carManager.Restart(false); 
         }

@@ -106,7 +106,6 @@ public class CarManager : MonoBehaviour
 	{
         TimerManager.active.DeletAll();
         storage = gameObject.AddComponent<WebStorage>();
-		isSaved = true;
 		actStepNumberInQue = -1;
 
         saveMenu = GameObject.Find("Canvas").transform.Find("PlayButtons").transform.Find("Save_menu").gameObject;
@@ -660,7 +659,8 @@ public class CarManager : MonoBehaviour
 				carsLine[i, j] = "0";
 			}
 		}
-		foreach (var car in cars)
+		// A generated level is saved as generated, whatever was played on it since.
+		foreach (VisibleCar car in isGenerated ? SavedCars : cars.ToList<VisibleCar>())
 		{
 			// Inverse of the read mapping: a car at field_y 0 goes to the last row, so saving and
 			// reloading keeps the same layout. The direction letter is found by reverse lookup in
@@ -811,7 +811,7 @@ public class CarManager : MonoBehaviour
             }
 		}
 	}
-	bool isSaved;
+	static bool isSaved;
 
 
     GameObject saveMenu;

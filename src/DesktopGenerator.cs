@@ -186,9 +186,9 @@ public class DesktopGenerator : MonoBehaviour
 
 		if (generatorCar_isHorizontal)
 		{
-			// The bound MapSize - size leaves out the last start column, e.g. on a 6 grid a 2-cell
-			// car starts at 0..3 only.
-			for (int i = 0; i < FieldManager.MapSize - generatorCar_Size; i++)
+			// The bound MapSize - size is the last start column that fits, e.g. on a 6 grid a 2-cell
+			// car starts at 0..4.
+			for (int i = 0; i <= FieldManager.MapSize - generatorCar_Size; i++)
 			{
 				for (int j = 0; j < FieldManager.MapSize; j++)
 				{
@@ -216,7 +216,7 @@ public class DesktopGenerator : MonoBehaviour
 		{
 			for (int i = 0; i < FieldManager.MapSize; i++)
 			{
-				for (int j = 0; j < FieldManager.MapSize - generatorCar_Size; j++)
+				for (int j = 0; j <= FieldManager.MapSize - generatorCar_Size; j++)
 				{
 					bool isNotBarrierBetween = true;
 					for (int k = 0; k < generatorCar_Size && k < FieldManager.MapSize; k++)

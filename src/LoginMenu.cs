@@ -153,14 +153,11 @@ public class LoginMenu : AuthMenu
     public static string UserName { get; private set; }
     public static bool IsAdmin { get; private set; }
 
-    /// <summary>
-    /// Admin status is not reset here, so IsAdmin keeps the last user's value until the next Login
-    /// overwrites it.
-    /// </summary>
     public static void Logout()
     {
         Token = null;
         UserName = null;
+        IsAdmin = false;
         AuthClient.DefaultRequestHeaders.Authorization = null;
     }
 

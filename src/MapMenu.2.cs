@@ -398,8 +398,8 @@ public class MyMapsMenu : Menu
 
         ButtonMenuDisAppear();
         // The listing is taken before deletion, so it still includes the deleted file. Its number
-        // equals deletedButtonNumber, so the shift below skips it.
-        var levelnames = GetAllFromFolder();
+        // equals deletedButtonNumber, so the shift below skips it. It is sorted by number.
+        var levelnames = GetAllFromFolder().OrderBy(x => Int32.Parse(x.Split(' ').Last().Replace(".txt", ""))).ToList();
         int deletedButtonNumber = buttonToDelete.buttonNumber;
         
         if (Application.platform == RuntimePlatform.WebGLPlayer) //for WebGL build
@@ -413,8 +413,8 @@ public class MyMapsMenu : Menu
         } 
 
         // Later levels are shifted down by one to keep the numbering contiguous, which the WebGL
-        // listing depends on. Each move goes to the slot just vacated. This only stays
-        // collision-free if the listing returns names in ascending number order.
+        // listing depends on. The listing is in ascending number order, so each move goes to the
+        // slot just vacated.
         foreach (var name in levelnames)
         {
             string[] parts = name.Split(' ');

@@ -506,8 +506,11 @@ public abstract class Menu : MonoBehaviour
             {
                 UnAuthorizedErrorWindow();
             }
-            WriteTextWithOkMenu(baseMessage + ": " + responseText,
-                Color.red, 650, 650, 40);
+            else
+            {
+                WriteTextWithOkMenu(baseMessage + ": " + responseText,
+                    Color.red, 650, 650, 40);
+            }
         }
 
         

@@ -370,6 +370,7 @@ public class ServerMapsMenu : Menu
                 serverLevels = info;
                 searchedLevels = serverLevels;
                 ShowLevelsToScreen(serverLevels);
+                NextByCount();
             }
 
         }, keyword));
@@ -379,21 +380,25 @@ public class ServerMapsMenu : Menu
         {
             serverLevels = await GetAllFromServer(keyword);
             ShowLevelsToScreen(serverLevels);
+            NextByCount();
         }
         searchedLevels = serverLevels;
         
 
-        // Next is shown only when the level count is above one page. The count comes from the last
-        // ShowLevelsToScreen call.
-        if (isFirst)
+        // Next is shown only when the level count is above one page. It is decided once the list
+        // has arrived and ShowLevelsToScreen has counted it.
+        void NextByCount()
         {
-            if (allLevelCount <= maxButtonPerPage)
+            if (isFirst)
             {
-                NextDisAppear();
-            }
-            else
-            {
-                NextAppear();
+                if (allLevelCount <= maxButtonPerPage)
+                {
+                    NextDisAppear();
+                }
+                else
+                {
+                    NextAppear();
+                }
             }
         }
     }
@@ -401,8 +406,8 @@ public class ServerMapsMenu : Menu
     private void ShowLevelsToScreen(List<LevelToListViewModel> serverLevels)
     {
         allLevelCount = serverLevels.Count();
-        // Last page index. For 50 levels, ceil(51 / 21) - 1 = 2, so the pages are 0 to 2.
-        maxPage = Mathf.Ceil((allLevelCount + 1f) / ServerMapsMenu.maxButtonPerPage) - 1f;
+        // Last page index. For 50 levels, ceil(50 / 21) - 1 = 2, so the pages are 0 to 2.
+        maxPage = Mathf.Ceil(allLevelCount / (float)ServerMapsMenu.maxButtonPerPage) - 1f;
 
         // Number of buttons on this page. For page 2 of 50 levels, min(21, 50 - 42) = 8, starting
         // at index 42.
@@ -554,7 +559,7 @@ public class ServerMapsMenu : Menu
         // "Owner -- Name" text shown on the buttons and ignores case.
         searchedLevels = serverLevels.Where(x => (x.OwnerName + " -- " + x.Name).Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToList();
         allLevelCount = searchedLevels.Count();
-        maxPage = Mathf.Ceil((allLevelCount + 1f) / ServerMapsMenu.maxButtonPerPage) - 1f;
+        maxPage = Mathf.Ceil(allLevelCount / (float)ServerMapsMenu.maxButtonPerPage) - 1f;
         
         ShowLevelsToScreen(searchedLevels);
 

@@ -64,18 +64,23 @@ public class EditorTests
         using var game = new Game();
         string screen = game.Until("Optimal moves:\\n", "click Canvas/Main Menu/Generate");
         string moves = Regex.Match(screen, @"Optimal moves:\\n(\d+)").Groups[1].Value;
-        Assert.Contains(Ok + "You have successfully saved the level", game.Show("click Canvas/PlayButtons/Save",
+        // Played, restarted and played again before the save: the level as generated is saved.
+        game.Until("Your moves:\\n0", "click Canvas/PlayButtons/Help", "wait 1", "click Canvas/PlayButtons/Restart", "wait 1");
+        Assert.Contains(Ok + "You have successfully saved the level", game.Show("click Canvas/PlayButtons/Help", "wait 1", "click Canvas/PlayButtons/Save",
             "type Canvas/PlayButtons/Save_menu/Input = gen", "click Canvas/PlayButtons/Save_menu/OK", "wait 0.2"));
         Assert.Equal(new[] { "gen_level 41.txt" }, Levels(game));
         string[] lines = File.ReadAllLines(Path.Combine(game.Data, "MyLevels", "gen_level 41.txt"));
         Assert.Equal(moves, lines[0]);
         Assert.Equal(6, lines.Skip(1).Count(l => l.Split('\t').Length == 6));
 
-        Assert.Contains(Ok + "The level is already saved", game.Show("click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Save", "wait 0.2"));
+        Assert.Contains(Ok + "The level is already saved", game.Show("click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Restart", "wait 1", "click Canvas/PlayButtons/Save", "wait 0.2"));
 
         game.Until("Optimal moves:\\n", "click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Regenerate", "wait 1");
         Assert.Contains(Ok + "You have successfully saved the level", game.Show("click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = gen2", "key Return", "wait 0.2"));
         Assert.Equal(new[] { "gen2_level 42.txt", "gen_level 41.txt" }, Levels(game));
+        string saved = game.Until("Optimal moves:\\n" + moves, "click Canvas/OkMenu/Button", "click Canvas/PlayButtons/Exit", "wait 1", "click Canvas/Main Menu/My levels", "wait 0.5",
+            "click Canvas/My Maps Menu/level_gen 41", "click Canvas/My Maps Menu/Button_menu/Play", "wait 1");
+        Assert.Equal(Board(screen), Board(saved));
         Assert.DoesNotContain("Exception", game.Output);
     }
 
@@ -227,7 +232,9 @@ public class EditorTests
     [Fact]
     public void J16_OwnLevelActions()
     {
-        using var game = new Game(data: Folder(("MyLevels/a_level 41.txt", Dummy), ("MyLevels/b_level 42.txt", Dummy), ("MyLevels/c_level 43.txt", Dummy)));
+        // Later levels that share a name are renumbered after a delete, whatever the listing order.
+        var later = Enumerable.Range(43, 8).Select(i => ($"MyLevels/c_level {i}.txt", Dummy));
+        using var game = new Game(data: Folder(later.Prepend(("MyLevels/b_level 42.txt", Dummy)).Prepend(("MyLevels/a_level 41.txt", Dummy)).ToArray()));
         const string Menu = "Canvas/My Maps Menu/";
         string output = game.Run("click Canvas/Main Menu/My levels", "wait 0.5", "click " + Menu + "level_b 42", "show",
             "click " + Menu + "Button_menu/Play", "wait 1", "show", "click Canvas/PlayButtons/Exit", "wait 1",
@@ -248,9 +255,9 @@ public class EditorTests
         Assert.Contains("text " + Menu + "Button_menu/Name: z", s[3]);
         Assert.Contains("text " + Menu + "Button_menu/ConfirmDelete_menu/Text: Do you want to delete b?", s[4]);
         Assert.Contains("text " + Menu + "level_c 42/Text: c", s[5]);
-        Assert.Contains("text " + Menu + "level_+ 43/Text: +", s[5]);
+        Assert.Contains("text " + Menu + "level_+ 50/Text: +", s[5]);
         Assert.DoesNotContain("level_b", s[5]);
-        Assert.Equal(new[] { "c_level 42.txt", "z_level 41.txt" }, Levels(game));
+        Assert.Equal(Enumerable.Range(42, 8).Select(i => $"c_level {i}.txt").Append("z_level 41.txt"), Levels(game));
         Assert.DoesNotContain("Exception", output);
     }
 

@@ -76,7 +76,7 @@ public class ServerTests
         using var api = Server("admin");
         AddUser(api, "owner", "pw1");
         AddUser(api, "admin", "pw2");
-        for (int i = 1; i <= 21; i++)
+        for (int i = 1; i <= 41; i++)
         {
             AddLevel(api, "owner", $"Lvl {i:D2}");
         }
@@ -88,7 +88,8 @@ public class ServerTests
         Assert.Equal(21, Buttons(screen));
         Assert.Contains($"text {Menu}level_Lvl 01 0/Text: owner -- Lvl 01", screen);
         screen = game.Until("other -- Special", $"click {Menu}Next");
-        Assert.Equal(1, Buttons(screen));
+        Assert.Equal(21, Buttons(screen));
+        Assert.DoesNotContain($"{Menu}Next", screen);
         screen = game.Until("owner -- Lvl 01", $"click {Menu}Previous");
         Assert.Equal(21, Buttons(screen));
         screen = game.Until($"{Menu}level_Special 0/Text: other -- Special", $"type {Menu}Searcher = spec");
@@ -114,9 +115,22 @@ public class ServerTests
         LogIn(game, "admin", "pw2");
         game.Until("owner -- Lvl 21", "click Canvas/Main Menu/Server levels");
         game.Until("other -- Special", $"click {Menu}Next");
-        screen = game.Until($"text {Panel}Name: other -- Special", $"click {Menu}level_Special 21");
+        screen = game.Until($"text {Panel}Name: other -- Special", $"click {Menu}level_Special 41");
         Assert.Contains($"button {Panel}Build: interactable", screen);
         Assert.Contains($"button {Panel}Ban: interactable", screen);
+
+        // A token the server no longer knows: one window tells it, and its OK gives the menu back.
+        Read(api, s => { s.Tokens.Clear(); return 0; });
+        screen = game.Until("Text: You are not logged in", $"click {Panel}Rename", $"type {Panel}Rename_menu/Name_input = New", $"click {Panel}Rename_menu/OK");
+        Assert.DoesNotContain("Rename failed", screen);
+        Assert.Contains($"button {Panel}Back: interactable", game.Show(Ok));
+
+        game.Until("owner -- Lvl 21", $"click {Panel}Back", $"click {Menu}Back", "click Canvas/Main Menu/Account", "click Canvas/ProfileMenu/Logout", Ok, "click Canvas/ProfileMenu/Back", "click Canvas/Main Menu/Server levels");
+        game.Until("other -- Special", $"click {Menu}Next");
+        screen = game.Until($"text {Panel}Name: other -- Special", $"click {Menu}level_Special 41");
+        Assert.Contains($"button {Panel}Play: interactable", screen);
+        Assert.DoesNotContain($"{Panel}Build", screen);
+        Assert.DoesNotContain($"{Panel}Ban", screen);
         Assert.DoesNotContain("Exception", game.Output);
     }
 
@@ -297,11 +311,16 @@ public class ServerTests
     {
         using var api = Server();
         AddUser(api, "hal", "pw1");
+        for (int i = 1; i <= 22; i++)
+        {
+            AddLevel(api, "owner", $"Lvl {i:D2}");
+        }
         using var game = new Game($"--api {api.Url} --platform WebGLPlayer");
         LogIn(game, "hal", "pw1");
-        game.Until("Optimal moves", "click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 1");
+        game.Until($"button {Menu}Next: interactable", "click Canvas/Main Menu/Server levels");
+        game.Until("Optimal moves", $"click {Menu}Back", "click Canvas/Main Menu/Levels", "click Canvas/Levels Menu/Level 1");
         game.Until("button Canvas/Levels Menu/Back", "click Canvas/PlayButtons/Help", "wait 1", "click Canvas/PlayButtons/Help");
-        game.Until("Optimal moves", "click Canvas/Levels Menu/Back", "click Canvas/Main Menu/Generate");
+        game.Until("Optimal moves", "click Canvas/Levels Menu/Back", "click Canvas/Main Menu/Generate", "click Canvas/PlayButtons/Restart");
         game.Until("You have successfully saved the level", "click Canvas/PlayButtons/Save", "type Canvas/PlayButtons/Save_menu/Input = Mine", "click Canvas/PlayButtons/Save_menu/OK");
         string json = File.ReadAllText(Path.Combine(game.Data, "PlayerPrefs.json"));
         var prefs = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
