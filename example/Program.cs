@@ -180,11 +180,20 @@ static class Program
         return FieldManager.FieldSize * cell - FieldManager.MapSize * FieldManager.FieldSize / 2 + FieldManager.FieldSize / 2;
     }
 
-    static void Click(GameObject target)
+    static bool Reachable(GameObject target)
     {
         if (!OnScreen(target))
         {
             Console.WriteLine("not on screen: " + target.name);
+            return false;
+        }
+        return true;
+    }
+
+    static void Click(GameObject target)
+    {
+        if (!Reachable(target))
+        {
             return;
         }
         var pointer = new PointerEventData(EventSystem.current);
@@ -221,6 +230,10 @@ static class Program
     static void Type(GameObject target, string text)
     {
         var input = target.GetComponent<TMP_InputField>();
+        if (!Reachable(target))
+        {
+            return;
+        }
         EventSystem.current.SetSelectedGameObject(target);
         if (!input.interactable)
         {
@@ -234,12 +247,13 @@ static class Program
         }
     }
 
-    // Return and KeypadEnter also end the selected input field's edit, as TextMesh Pro does.
+    // Return and KeypadEnter also end the selected input field's edit while it is on screen, as
+    // TextMesh Pro does.
     static void Key(KeyCode key)
     {
         Input.SetKeyDown(key);
         var input = EventSystem.current.currentSelectedGameObject?.GetComponent<TMP_InputField>();
-        if (input != null && (key == KeyCode.Return || key == KeyCode.KeypadEnter))
+        if (input != null && OnScreen(input.gameObject) && (key == KeyCode.Return || key == KeyCode.KeypadEnter))
         {
             input.onEndEdit.Invoke(input.text);
         }

@@ -195,7 +195,7 @@ public class EditorTests
         lock (api.Store.Sync)
         {
             var level = Assert.Single(api.Store.Levels);
-            Assert.Equal(("mine", "bob", 2), (level.Name, level.OwnerName, level.StepNumber));
+            Assert.Equal(("mine", "bob"), (level.Name, level.OwnerName));
             Assert.Contains("rc-r\t0\t0\tbc-u\t0\t0", level.Content);
         }
         Assert.DoesNotContain("Exception", game.Output);

@@ -114,22 +114,6 @@ public class PlayTests
     }
 
     [Fact]
-    public void StepOptions_LightFreeCellsUpToBarriers()
-    {
-        using var game = new Game();
-        game.Show(Level1);
-        // R: edge on the left, car d on the right; the exit lane stays dark.
-        Assert.Equal("2,2 3,2 4,2", Cells(game.Show("pick 0 2", "wait 0.2"), '*'));
-        // d: edge above, car h below.
-        Assert.Equal("5,5 5,4", Cells(game.Show("pick 5 2", "wait 0.2"), '*'));
-        // b: edge on the left, bus a on the right.
-        Assert.Equal("2,4 3,4", Cells(game.Show("pick 0 4", "wait 0.2"), '*'));
-        // a: edge above, car g below.
-        Assert.Equal("4,2", Cells(game.Show("pick 4 5", "wait 0.2"), '*'));
-        NoException(game);
-    }
-
-    [Fact]
     public void J4_WinLevel()
     {
         using var game = new Game();

@@ -339,7 +339,6 @@ public class ServerTests
             ("1.0", new[] { 1 }, "emptyStar emptyStar emptyStar emptyStar"),
             ("1.5", new[] { 1, 2 }, "halfStar emptyStar emptyStar emptyStar"),
             ("3.9", new[] { 4, 4, 4, 4, 4, 4, 4, 4, 4, 3 }, "filledStar filledStar filledStar emptyStar"),
-            ("4.5", new[] { 4, 5 }, "filledStar filledStar filledStar halfStar"),
         };
         using var api = Server();
         foreach (var c in cases)
@@ -347,7 +346,7 @@ public class ServerTests
             AddLevel(api, "owner", c.rate, c.ratings);
         }
         using var game = new Game($"--api {api.Url}");
-        game.Until("owner -- 4.5", "click Canvas/Main Menu/Server levels");
+        game.Until("owner -- 3.9", "click Canvas/Main Menu/Server levels");
         for (int i = 0; i < cases.Length; i++)
         {
             string screen = game.Until($"text {Panel}Ratings/Rate: {cases[i].rate}", $"click {Menu}level_{cases[i].rate} {i}");

@@ -72,9 +72,6 @@ namespace Api
             {
                 Body b = c.Body;
                 var errors = new List<string>();
-                if (string.IsNullOrWhiteSpace(b.UserName)) errors.AddRange(new[] { "InvalidUserName", "The user name is empty." });
-                if (b.Email == null || !b.Email.Contains('@')) errors.AddRange(new[] { "InvalidEmail", $"Email '{b.Email}' is invalid." });
-                if (string.IsNullOrEmpty(b.Password)) errors.AddRange(new[] { "PasswordTooShort", "The password is empty." });
                 if (Store.FindUser(b.UserName) != null) errors.AddRange(new[] { "DuplicateUserName", $"Username '{b.UserName}' is already taken." });
                 if (Store.FindByEmail(b.Email) != null) errors.AddRange(new[] { "DuplicateEmail", $"Email '{b.Email}' is already taken." });
                 if (errors.Count > 0) return Error(errors.ToArray());
@@ -92,7 +89,7 @@ namespace Api
             });
             Map("POST", "/auth/forgotpassword", false, c =>
             {
-                User u = Store.FindByEmail(c.Body.Text ?? c.Body.Email);
+                User u = Store.FindByEmail(c.Body.Text);
                 if (u == null) return Error("UserNotFound", "No user has this email address.");
                 SendCode(u.Email, "reset", u.UserName);
                 return Results.Ok();
@@ -100,7 +97,6 @@ namespace Api
             Map("POST", "/auth/forgotpasswordconfirm", false, c =>
             {
                 User u = Store.FindByEmail(c.Body.Email);
-                if (string.IsNullOrEmpty(c.Body.Password)) return Error("PasswordTooShort", "The password is empty.");
                 if (u == null || Store.TakeCode(u.Email, "reset", c.Body.Code) == null) return Error("InvalidCode", "The code is wrong.");
                 u.Password = c.Body.Password;
                 u.Confirmed = true;
@@ -111,7 +107,6 @@ namespace Api
             {
                 string email = c.Body.Email?.Trim();
                 if (c.Body.Password != c.User.Password) return Error("PasswordMismatch", "Incorrect password.");
-                if (email == null || !email.Contains('@')) return Error("InvalidEmail", $"Email '{email}' is invalid.");
                 if (Store.FindByEmail(email) != null) return Error("DuplicateEmail", $"Email '{email}' is already taken.");
                 SendCode(email, "change", c.User.UserName);
                 return Results.Ok();
@@ -126,7 +121,6 @@ namespace Api
             Map("POST", "/auth/updatepassword", true, c =>
             {
                 if (c.Body.OldPassword != c.User.Password) return Error("PasswordMismatch", "Incorrect password.");
-                if (string.IsNullOrEmpty(c.Body.NewPassword)) return Error("PasswordTooShort", "The password is empty.");
                 c.User.Password = c.Body.NewPassword;
                 return Results.Ok();
             });
@@ -139,7 +133,7 @@ namespace Api
             Map("POST", "/auth/ban", true, c =>
             {
                 if (!c.User.Admin) return Results.StatusCode(403);
-                User u = Store.FindUser(c.Body.Text ?? c.Body.UserName);
+                User u = Store.FindUser(c.Body.Text);
                 if (u == null) return Error("UserNotFound", "No such user.");
                 u.Banned = true;
                 Store.DropUser(u, false);
@@ -189,7 +183,6 @@ namespace Api
             {
                 Level l = Store.FindLevel(c.Body.LevelId);
                 if (l == null) return Error("LevelNotFound", "No such level.");
-                if (c.Body.Rate < 1 || c.Body.Rate > 5) return Error("InvalidRate", "The rate must be 1 to 5.");
                 l.Ratings[c.User.UserName] = c.Body.Rate;
                 return Json(ListItem(l, c.User));
             });

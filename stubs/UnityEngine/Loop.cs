@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using UnityEngine.SceneManagement;
 
@@ -167,14 +166,13 @@ namespace UnityEngine
     {
         static MainThreadContext context;
 
-        // Runs one frame on the calling thread, which becomes the main thread.
+        // Runs one frame on the calling thread.
         public static void RunFrame()
         {
             if (context == null)
             {
                 context = new MainThreadContext();
             }
-            context.mainThread = Environment.CurrentManagedThreadId;
             if (SynchronizationContext.Current != context)
             {
                 SynchronizationContext.SetSynchronizationContext(context);
@@ -220,46 +218,12 @@ namespace UnityEngine
     {
         readonly object gate = new object();
         readonly Queue<KeyValuePair<SendOrPostCallback, object>> queue = new Queue<KeyValuePair<SendOrPostCallback, object>>();
-        internal volatile int mainThread;
 
         public override void Post(SendOrPostCallback d, object state)
         {
             lock (gate)
             {
                 queue.Enqueue(new KeyValuePair<SendOrPostCallback, object>(d, state));
-            }
-        }
-
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (Environment.CurrentManagedThreadId == mainThread)
-            {
-                d(state);
-                return;
-            }
-            Exception error = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                Post(_ =>
-                {
-                    try
-                    {
-                        d(state);
-                    }
-                    catch (Exception e)
-                    {
-                        error = e;
-                    }
-                    finally
-                    {
-                        done.Set();
-                    }
-                }, null);
-                done.Wait();
-            }
-            if (error != null)
-            {
-                ExceptionDispatchInfo.Capture(error).Throw();
             }
         }
 

@@ -43,8 +43,7 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
-            DataProcessingError
+            ProtocolError
         }
 
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseProxy = false });
@@ -64,8 +63,8 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, "DELETE") { downloadHandler = new DownloadHandlerBuffer() };
 
-        public string url { get; set; }
-        public string method { get; set; }
+        public string url { get; }
+        public string method { get; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }

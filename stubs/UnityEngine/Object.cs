@@ -32,8 +32,6 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object o) => !IsNull(o);
-
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
 
 
@@ -64,25 +62,6 @@ namespace UnityEngine
                     }
                 }
                 World.MarkDestroyed(go);
-            }
-            else if (obj is Component c)
-            {
-                if (c is Transform)
-                {
-                    return;
-                }
-                if (c.go != null)
-                {
-                    lock (World.Sync)
-                    {
-                        c.go.components.Remove(c);
-                    }
-                }
-                c.destroyed = true;
-            }
-            else
-            {
-                obj.destroyed = true;
             }
         }
     }
@@ -143,10 +122,6 @@ namespace UnityEngine
         internal bool sceneRoot;
         volatile bool active = true;
         string tagName = "Untagged";
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, null, true)
         {
@@ -277,27 +252,7 @@ namespace UnityEngine
             return c;
         }
 
-        public static GameObject Find(string name)
-        {
-            if (name.Contains("/"))
-            {
-                string[] parts = name.Trim('/').Split('/');
-                foreach (GameObject root in World.Roots())
-                {
-                    if (root.name != parts[0] || !root.activeSelf)
-                    {
-                        continue;
-                    }
-                    Transform t = parts.Length == 1 ? root.tr : root.tr.Find(string.Join("/", parts, 1, parts.Length - 1));
-                    if (t != null && t.go.activeInHierarchy)
-                    {
-                        return t.go;
-                    }
-                }
-                return null;
-            }
-            return World.ActiveObjects().FirstOrDefault(g => g.name == name);
-        }
+        public static GameObject Find(string name) => World.ActiveObjects().FirstOrDefault(g => g.name == name);
 
         public static GameObject[] FindGameObjectsWithTag(string tag) => World.ActiveObjects().Where(g => g.tagName == tag).ToArray();
     }
@@ -313,7 +268,7 @@ namespace UnityEngine
             localScale = new Vector3(1f, 1f, 1f);
         }
 
-        public Vector3 localPosition { get; set; }
+        internal Vector3 localPosition;
 
         // World position: the parent's world position plus the local offset.
         public Vector3 position
@@ -334,7 +289,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; }
 
-        public Transform parent { get => parentT; set => SetParent(value); }
+        public Transform parent => parentT;
 
         public int childCount
         {
@@ -413,16 +368,10 @@ namespace UnityEngine
         {
             lock (World.Sync)
             {
-                List<Transform> siblings = parentT != null ? parentT.children : null;
-                if (siblings != null)
+                if (parentT != null)
                 {
-                    siblings.Remove(this);
-                    siblings.Add(this);
-                }
-                else if (go.sceneRoot)
-                {
-                    World.roots.Remove(go);
-                    World.roots.Add(go);
+                    parentT.children.Remove(this);
+                    parentT.children.Add(this);
                 }
             }
         }
@@ -447,38 +396,18 @@ namespace UnityEngine
         public Material material { get; set; } = new Material();
     }
 
+    // Only the colour is kept: nothing renders, so shader settings are taken and dropped.
     public class Material : Object
     {
-        // Shader properties (floats, ints, colours) and keywords, kept as set.
-        readonly ConcurrentDictionary<string, object> properties = new ConcurrentDictionary<string, object>();
-        readonly ConcurrentDictionary<string, bool> keywords = new ConcurrentDictionary<string, bool>();
+        public Color color { get; set; } = Color.white;
+        public Shader shader { set { } }
+        public int renderQueue { set { } }
 
-        internal Material()
-        {
-            name = "Default-Material";
-            color = Color.white;
-            renderQueue = 2000;
-        }
-
-        public Material(Material source)
-        {
-            name = source.name;
-            shader = source.shader;
-            color = source.color;
-            renderQueue = source.renderQueue;
-            properties = new ConcurrentDictionary<string, object>(source.properties);
-            keywords = new ConcurrentDictionary<string, bool>(source.keywords);
-        }
-
-        public Shader shader { get; set; }
-        public Color color { get; set; }
-        public int renderQueue { get; set; }
-
-        public void SetFloat(string property, float value) => properties[property] = value;
-        public void SetInt(string property, int value) => properties[property] = value;
-        public void SetColor(string property, Color value) => properties[property] = value;
-        public void EnableKeyword(string keyword) => keywords[keyword] = true;
-        public void DisableKeyword(string keyword) => keywords.TryRemove(keyword, out _);
+        public void SetFloat(string property, float value) { }
+        public void SetInt(string property, int value) { }
+        public void SetColor(string property, Color value) { }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
     }
 
     public class Shader : Object
@@ -536,7 +465,7 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 pos)
         {
             Vector3 c = transform.position;
-            return new Ray(new Vector3(c.x + pos.x, c.y, c.z + pos.y), new Vector3(0f, -1f, 0f));
+            return new Ray(new Vector3(c.x + pos.x, c.y, c.z + pos.y));
         }
     }
 
@@ -576,7 +505,7 @@ namespace UnityEngine
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (src == null)
             {
-                Object copy = original is Material m ? new Material(m) : original.ShallowCopy();
+                Object copy = original.ShallowCopy();
                 copy.destroyed = false;
                 return (T)copy;
             }
@@ -633,7 +562,7 @@ namespace UnityEngine
                 }
                 if (k is Renderer r && r.material != null)
                 {
-                    r.material = new Material(r.material);
+                    r.material = new Material { color = r.material.color };
                 }
                 lock (World.Sync)
                 {
@@ -670,18 +599,6 @@ namespace UnityEngine
                 {
                     f.SetValue(k, e.Copy());
                 }
-                else if (v is Object[] arr)
-                {
-                    var copy = (Object[])arr.Clone();
-                    for (int i = 0; i < copy.Length; i++)
-                    {
-                        if (copy[i] is Object item && map.TryGetValue(item, out Object n))
-                        {
-                            copy[i] = n;
-                        }
-                    }
-                    f.SetValue(k, copy);
-                }
             }
         }
 
@@ -700,8 +617,7 @@ namespace UnityEngine
                     {
                         Type ft = f.FieldType;
                         if (ft == typeof(object) || typeof(Object).IsAssignableFrom(ft)
-                            || typeof(Events.UnityEventBase).IsAssignableFrom(ft)
-                            || (ft.IsArray && typeof(Object).IsAssignableFrom(ft.GetElementType())))
+                            || typeof(Events.UnityEventBase).IsAssignableFrom(ft))
                         {
                             list.Add(f);
                         }

@@ -9,13 +9,8 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
         WindowsEditor = 7,
-        Android = 11,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
         WebGLPlayer = 17
     }
 
@@ -33,11 +28,14 @@ namespace UnityEngine
         public static void Quit() => quit = true;
     }
 
+    // There is no window: the screen mode is taken and dropped.
     public static class Screen
     {
-        public static bool fullScreen { get; set; } = true;
+        public static bool fullScreen { set { } }
 
-        public static void SetResolution(int width, int height, bool fullscreen) => fullScreen = fullscreen;
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+        }
     }
 
     public static class Resources
@@ -92,8 +90,6 @@ namespace UnityEngine
             File.WriteAllText(loadedFrom, JsonSerializer.Serialize(values));
         }
 
-        public static string GetString(string key) => GetString(key, "");
-
         public static string GetString(string key, string defaultValue)
         {
             lock (gate)
@@ -108,14 +104,6 @@ namespace UnityEngine
             {
                 Values()[key] = value;
                 Write();
-            }
-        }
-
-        public static bool HasKey(string key)
-        {
-            lock (gate)
-            {
-                return Values().ContainsKey(key);
             }
         }
 
@@ -142,17 +130,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8,
         Tab = 9,
         Return = 13,
-        Escape = 27,
-        Space = 32,
-        KeypadEnter = 271,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276
+        KeypadEnter = 271
     }
 
     // Keys, buttons and axes last one frame; the host sets them, the frame clears them.
@@ -181,24 +161,8 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        static readonly Dictionary<string, int> layers = new Dictionary<string, int>
-        {
-            { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 }
-        };
-
-        // Built-in layers keep Unity's numbers; other names get the next free user layer from 8.
-        public static int NameToLayer(string layerName)
-        {
-            lock (layers)
-            {
-                if (!layers.TryGetValue(layerName, out int n))
-                {
-                    n = Math.Max(8, layers.Count + 3);
-                    layers[layerName] = n;
-                }
-                return n;
-            }
-        }
+        // The project's one user layer, "Highlight", is the first user layer, 8; other names are unknown.
+        public static int NameToLayer(string layerName) => layerName == "Highlight" ? 8 : -1;
     }
 }
 
@@ -208,14 +172,7 @@ namespace UnityEngine.Rendering
     {
         Zero = 0,
         One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10
     }
 }

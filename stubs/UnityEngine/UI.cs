@@ -34,14 +34,6 @@ namespace UnityEngine.Events
             }
         }
 
-        internal void Remove(Delegate d)
-        {
-            lock (calls)
-            {
-                calls.Remove(d);
-            }
-        }
-
         // Each listener runs on its own: an exception is printed and the next one still runs.
         internal void Fire(Action<Delegate> call)
         {
@@ -68,16 +60,12 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
 
-        public void RemoveListener(UnityAction call) => Remove(call);
-
         public void Invoke() => Fire(d => ((UnityAction)d)());
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0) => Fire(d => ((UnityAction<T0>)d)(arg0));
     }
@@ -120,7 +108,7 @@ namespace UnityEngine.EventSystems
         GameObject selected;
 
         // The newest EventSystem put on an object.
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; private set; }
 
         public GameObject currentSelectedGameObject => selected;
 
@@ -157,14 +145,12 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        Image targetImage;
-
         public bool interactable { get; set; } = true;
 
-        public ColorBlock colors { get; set; } = ColorBlock.Default;
+        public ColorBlock colors { get; } = ColorBlock.Default;
 
-        // The Image on the same object unless one is set.
-        public Image image { get => targetImage != null ? targetImage : GetComponent<Image>(); set => targetImage = value; }
+        // The Image on the same object.
+        public Image image => GetComponent<Image>();
     }
 
     public class Button : Selectable
@@ -173,7 +159,7 @@ namespace UnityEngine.UI
         {
         }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
 
     public class Toggle : Selectable
@@ -184,7 +170,7 @@ namespace UnityEngine.UI
 
         bool on;
 
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
 
         // A change fires onValueChanged.
         public bool isOn
@@ -221,15 +207,7 @@ namespace TMPro
         public enum ContentType
         {
             Standard,
-            Autocorrected,
-            IntegerNumber,
-            DecimalNumber,
-            Alphanumeric,
-            Name,
-            EmailAddress,
-            Password,
-            Pin,
-            Custom
+            Password
         }
 
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
@@ -248,9 +226,9 @@ namespace TMPro
 
         public OnValidateInput onValidateInput { get; set; }
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
 
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
 
         // Setting a different value fires onValueChanged.
         public string text
