@@ -409,7 +409,7 @@ public class BuilderManager : MonoBehaviour
         exitMenu = GameObject.Find("Canvas").transform.Find("BuildButtons").transform.Find("ExitMenu").gameObject;
         exitMenuPos = exitMenu.transform.position;
         uploadMenu = GameObject.Find("Canvas").transform.Find("BuildButtons").transform.Find("AskUploadMenu").gameObject;
-        uploadMenuPos = exitMenu.transform.position;
+        uploadMenuPos = uploadMenu.transform.position;
 
         arrowsDisAppear();
         ExitMenuDisAppear();

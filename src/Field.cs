@@ -109,10 +109,8 @@ public class Field : MonoBehaviour
             {
                 AllHoverDelete();
                 Hover();
-
-                return true;
             }
-            return false;
+            return true;
         }
         return false;
     }

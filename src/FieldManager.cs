@@ -243,6 +243,12 @@ public class FieldManager : MonoBehaviour
             if (GoalFields[i].HoverDecide(hit.transform.gameObject))
                 memory = true;
         }
+
+        // A cell top that is not clickable clears the hover, as in ClickDecide.
+        if (!memory)
+        {
+            Field.AllHoverDelete();
+        }
     }
 
     /// <summary>

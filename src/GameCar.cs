@@ -384,6 +384,9 @@ public class GameCar : VisibleCar
         {
             if (timeFromStartMove >= AllMovingTime)
             {
+                // The last frame places the car exactly on its end point.
+                timeFromStartMove = AllMovingTime;
+                ElementMoveOneStep(moveVector);
                 isThereAMovingCar = false;
                 isSelected = false;
                 selectedCar = null;

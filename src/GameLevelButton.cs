@@ -164,8 +164,8 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
     {
         timeFromStartMove = 0;
 
-        // Index 1 is the quaternion y component, not an Euler angle, used here as the base yaw.
-        startRotation = Combination.transform.rotation[1];
+        // The wheel's yaw in degrees is the base the turn adds to.
+        startRotation = Combination.transform.rotation.eulerAngles.y;
         float angle = 0;
         float r = 2.7f;
 
@@ -264,7 +264,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
     {
         timeFromStartMove = 0;
 
-        startRotation = openItem.transform.rotation[1];
+        startRotation = openItem.transform.rotation.eulerAngles.y;
         angle = 0;
         r = 1.765f;
         startPosition = openItem.transform.position;
@@ -309,6 +309,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
         });
 
         openState = 6;
+        startPosition = Padlock.transform.position;
         TimerManager.active.AddTimer(1, () =>
         {
             openState = 0;
@@ -320,8 +321,8 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
     {
         timeFromStartMove += Time.deltaTime;
 
-        // startPosition still holds the shackle position from StartLockRotate, so the padlock
-        // moves from there.
+        // startPosition holds the padlock's position from StartFall, so the padlock falls from
+        // where it stands.
         Padlock.transform.position = startPosition + Mathf.Pow(timeFromStartMove / 0.1f, 2) * new Vector3(1, v_fall, 0);
 
         // Decreasing per step bends the path downward, like gravity.

@@ -292,8 +292,7 @@ public class MyMapsMenu : Menu
     }
 
     /// <summary>
-    /// Destroys only the GameObjects. The list itself is never cleared, so it keeps growing with
-    /// stale entries.
+    /// Destroys the GameObjects and clears the list, so it holds only the shown page.
     /// </summary>
     private void DeleteActLevels()
     {
@@ -301,6 +300,7 @@ public class MyMapsMenu : Menu
         {
             button.Delete();
         }
+        level_buttons.Clear();
     }
 
     public void NextClick()
@@ -352,8 +352,8 @@ public class MyMapsMenu : Menu
 
 
     /// <summary>
-    /// Toggle failures on individual buttons are ignored, so one stale entry cannot stop the rest
-    /// from being disabled.
+    /// Toggle failures on individual buttons are ignored, so one failing button cannot stop the
+    /// rest from being disabled.
     /// </summary>
     private void ButtonsDisable()
     {

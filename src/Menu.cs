@@ -102,10 +102,13 @@ public abstract class Menu : MonoBehaviour
 
         for (int i = 0; i < allButtons.Length; i++)
         {
-            // Adds a new ButtonClass each time Start runs. Every menu's Start therefore adds
-            // another component to every tagged button in the scene, including buttons of other
-            // menus.
-            buttons[i] = allButtons[i].AddComponent<ButtonClass>();
+            // Every menu's Start finds every tagged button in the scene, so a button gets a
+            // ButtonClass only from the first menu that starts and later menus reuse it.
+            buttons[i] = allButtons[i].GetComponent<ButtonClass>();
+            if (buttons[i] == null)
+            {
+                buttons[i] = allButtons[i].AddComponent<ButtonClass>();
+            }
             buttons[i].Initialize(allButtons[i].GetComponent<Button>());
         }
         
@@ -482,8 +485,8 @@ public abstract class Menu : MonoBehaviour
     }
 
     /// <summary>
-    /// Always ends with the ok menu showing. On a 401 whose body is not an identity-error list, the
-    /// unauthorized text is written first and then replaced by the generic text.
+    /// Always ends with the ok menu showing. On a 401 whose body is not an identity-error list, only
+    /// the unauthorized window is shown.
     /// </summary>
     public async void SendDataErrorMessage(HttpResponseMessage response, string baseMessage)
     {

@@ -290,7 +290,7 @@ public class ServerMapsMenu : Menu
 
     /// <summary>
     /// An empty keyword is replaced by a fixed path segment, so the route always has a last
-    /// segment. A non-success status throws instead of returning an empty list.
+    /// segment. A non-success status shows an error and throws instead of returning an empty list.
     /// </summary>
     public async Task<List<LevelToListViewModel>> GetAllFromServer(string keyword = "")
     {
@@ -310,13 +310,16 @@ public class ServerMapsMenu : Menu
         }
         else
         {
+            LoadingIconDisappear();
+            WriteTextWithOkMenu(string.Format("Downloading levels failed: {0}", response.StatusCode),
+                Color.red, 650, 650, 40);
             throw new Exception("I have a bad feeling about this..");
         }
     }
 
     /// <summary>
     /// The callback gets null on either a transport failure or a JSON failure. The caller then
-    /// keeps whatever list it had.
+    /// keeps whatever list it had; a failed request also shows an error.
     /// </summary>
     public IEnumerator GetAllFromServerWeb(Action<List<LevelToListViewModel>> callback, string keyword)
     {
@@ -346,6 +349,8 @@ public class ServerMapsMenu : Menu
             }
             else
             {
+                LoadingIconDisappear();
+                WriteTextWithOkMenu("Downloading levels failed: " + www.downloadHandler.text, Color.red, 650, 650, 40);
                 callback(null);
             }
         }
@@ -425,12 +430,12 @@ public class ServerMapsMenu : Menu
 
     void DeleteActLevels()
     {
-        // Only destroys the on-screen objects. The list keeps its entries and grows with each
-        // reload.
+        // Destroys the on-screen objects and forgets them, so the list holds only the shown page.
         foreach (ServerLevelButton b in level_buttons)
         {
             b.Delete();
         }
+        level_buttons.Clear();
     }
 
     public void NextClick()
@@ -521,13 +526,16 @@ public class ServerMapsMenu : Menu
     }
 
     /// <summary>
-    /// Reloads with an empty keyword, so any active search filter is dropped after a deletion.
+    /// Reloads with an empty keyword from the first page, so any active search filter is dropped
+    /// after a deletion and Next and Previous are decided again.
     /// </summary>
     public async void Delete()
     {
         ButtonMenuDisAppear();
         DeleteActLevels();
-        LoadActLevels("");
+        page = 0;
+        PreviousDisAppear();
+        LoadActLevels("", true);
     }
 
     public void NewMapMenuAppear()

@@ -7,7 +7,7 @@ using UnityEngine;
 /// A node of the solver's search: a car snapshot, the moves that led to it and a cost estimate for
 /// ordering.
 /// </summary>
-public class State : MonoBehaviour
+public class State
 {
     public List<Step> stepHistory { get; private set; }
 

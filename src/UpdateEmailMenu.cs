@@ -78,11 +78,9 @@ public class UpdateEmailMenu : AuthMenu
         }
         else
         {
-            // Off WebGL this blocks the main thread until the profile request returns; a failed
-            // request throws out of Wait as an AggregateException.
-            Task.Run(async () => {
-                userInfo = await GetUserInfo();
-            }).Wait();
+            // Off WebGL the profile request is awaited, so the main thread keeps running; a failed
+            // request throws out of Appear and the email field stays empty.
+            userInfo = await GetUserInfo();
 
             FinishUserInfo();
         }

@@ -1,11 +1,12 @@
 using UnityEngine;
 
 /// <summary>
-/// Spawns one prefab at height 10 when started; entityPrefab is never assigned here.
+/// Spawns one prefab at height 10 when started; entityPrefab is set in the scene.
 /// </summary>
 public class fields : MonoBehaviour
 {
     private Transform tr;
+    [SerializeField]
     GameObject entityPrefab;
 
     // Use this for initialization

@@ -132,6 +132,10 @@ public class ServerTests
         Assert.DoesNotContain($"{Panel}Build", screen);
         Assert.DoesNotContain($"{Panel}Ban", screen);
         Assert.DoesNotContain("Exception", game.Output);
+
+        // A server that fails the listing: the error is shown.
+        Read(api, s => { s.Levels.Add(null); return 0; });
+        game.Until("Downloading levels failed: InternalServerError", $"click {Panel}Back", $"click {Menu}Back", "click Canvas/Main Menu/Server levels");
     }
 
     [Fact]
