@@ -178,7 +178,7 @@ public class AutoSolver : MonoBehaviour
                 FieldManager.isThereAnyProcess = false;
                 // The first history entry is dropped before replay, so moves = Count - 1. A
                 // history of 5 entries means 4 moves.
-                BuilderManager.PlayaybleWindow(winState.stepHistory.Count - 1, whereFrom);
+                BuilderManager.PlayableWindow(winState.stepHistory.Count - 1, whereFrom);
             }
             else
             {
@@ -201,7 +201,7 @@ public class AutoSolver : MonoBehaviour
         {
             if (CarManager.IsBuildMode)
             {
-                BuilderManager.UnPlayaybleWindow(whereFrom);
+                BuilderManager.UnPlayableWindow(whereFrom);
                 FieldManager.isThereAnyProcess = false;
             }
             else if (whereFrom == WhereFrom.mapGenerator)
@@ -287,7 +287,7 @@ public class AutoSolver : MonoBehaviour
             if (CarManager.IsBuildMode)
             {
                 FieldManager.isThereAnyProcess = false;
-                BuilderManager.PlayaybleWindow(winState.stepHistory.Count - 1, whereFrom);
+                BuilderManager.PlayableWindow(winState.stepHistory.Count - 1, whereFrom);
             }
             else
             {
@@ -308,7 +308,7 @@ public class AutoSolver : MonoBehaviour
         {
             if (CarManager.IsBuildMode)
             {
-                BuilderManager.UnPlayaybleWindow(whereFrom);
+                BuilderManager.UnPlayableWindow(whereFrom);
                 FieldManager.isThereAnyProcess = false;
             }
             else if (whereFrom == WhereFrom.mapGenerator)
@@ -380,7 +380,7 @@ public class BuilderManager : MonoBehaviour
     /// </summary>
     public static int actStepNumberInQue;
     public static List<List<GameCar>> takenStates { get; set; }
-    static bool isCheched;
+    static bool isChecked;
     static bool isSaved;
     public static int stepNumber {get; set;}
 
@@ -394,12 +394,12 @@ public class BuilderManager : MonoBehaviour
         // and saved.
         if (CarManager.isEmpty)
         {
-            isCheched = false;
+            isChecked = false;
             isSaved = false;
         }
         else
         {
-            isCheched = true;
+            isChecked = true;
             isSaved = true;
         }
 
@@ -414,7 +414,7 @@ public class BuilderManager : MonoBehaviour
         arrowsDisAppear();
         ExitMenuDisAppear();
         UploadMenuDisAppear();
-        ButtonManager.LoadbBuildButtons();
+        ButtonManager.LoadBuildButtons();
 
         takenStates.Clear();
         // ToList makes a new list, so later adds and removes on CarManager.cars don't change this
@@ -488,7 +488,7 @@ public class BuilderManager : MonoBehaviour
     /// </summary>
     public static void ChangeState(bool isUndoOrRedo = false)
     {
-        isCheched = false;
+        isChecked = false;
         isSaved = false;
         if (!isUndoOrRedo)
         {
@@ -585,7 +585,7 @@ public class BuilderManager : MonoBehaviour
 
     static void StandardPlayableWindow(int stepCount)
     {
-        isCheched = true;
+        isChecked = true;
         carManager.OkMenuAppear();
         carManager.okMenu.transform.Find("Text").GetComponent<TextMeshProUGUI>().text = $"The level can be completed in {stepCount} moves";
         carManager.okMenu.transform.Find("Text").GetComponent<TextMeshProUGUI>().color = Color.green;
@@ -595,7 +595,7 @@ public class BuilderManager : MonoBehaviour
     /// Solver callback for a solvable level. The move count is stored first, because the save and
     /// play paths below use stepNumber. mapGenerator has no case here.
     /// </summary>
-    public static void PlayaybleWindow(int stepCount, AutoSolver.WhereFrom whereFrom = AutoSolver.WhereFrom.basic)
+    public static void PlayableWindow(int stepCount, AutoSolver.WhereFrom whereFrom = AutoSolver.WhereFrom.basic)
     {
         stepNumber = stepCount;
         switch (whereFrom)
@@ -607,7 +607,7 @@ public class BuilderManager : MonoBehaviour
                 }
             case (AutoSolver.WhereFrom.saver):
                 {
-                    ChechedSave();
+                    CheckedSave();
                     break;
                 }
             case (AutoSolver.WhereFrom.playStarter):
@@ -628,7 +628,7 @@ public class BuilderManager : MonoBehaviour
     /// <summary>
     /// stepNumber -1 marks the level as unsolvable.
     /// </summary>
-    public static void UnPlayaybleWindow(AutoSolver.WhereFrom whereFrom = AutoSolver.WhereFrom.basic)
+    public static void UnPlayableWindow(AutoSolver.WhereFrom whereFrom = AutoSolver.WhereFrom.basic)
     {
         stepNumber = -1;
         carManager.OkMenuAppear();
@@ -694,9 +694,9 @@ public class BuilderManager : MonoBehaviour
     {
         // The solver runs only if the level changed since the last check. Its saver callback
         // finishes the save.
-        if (isCheched)
+        if (isChecked)
         {
-            ChechedSave();
+            CheckedSave();
         }
         else
         {
@@ -704,7 +704,7 @@ public class BuilderManager : MonoBehaviour
         }
     }
 
-    public static void ChechedSave()
+    public static void CheckedSave()
     {
         carManager.Save(stepNumber);
         isSaved = true;
@@ -736,7 +736,7 @@ public class BuilderManager : MonoBehaviour
         {
             StartPlay();
         }
-        else if (isCheched)
+        else if (isChecked)
         {
             carManager.Save(stepNumber);
             StartPlay();
@@ -764,7 +764,7 @@ public class BuilderManager : MonoBehaviour
         carManager = GameObject.Find("Cars").GetComponent<CarManager>();
         carManager.Restart();
         CarManager.IsBuildMode = true;
-        ButtonManager.LoadbBuildButtons();
+        ButtonManager.LoadBuildButtons();
         FieldManager.RemoveAllFieldClickable();
         // Leaving play clears the moves taken during play.
         CarManager.takenSteps.Clear();
@@ -788,7 +788,7 @@ public class BuilderManager : MonoBehaviour
     /// </summary>
     public static void SaveAndExitClick()
     {
-        if (isCheched)
+        if (isChecked)
         {
             carManager.Save(stepNumber);
             CarManager.Exit(false);

@@ -13,7 +13,7 @@ public class BuilderGhostCar : GhostCar
     private float x_DistanceFromCursor;
     private float y_DistanceFromCursor;
     private bool isHoveredField;
-    private Field Hoveredfield;
+    private Field hoveredField;
     float scroll;
     float scrollBreakQuantity;
     bool scrollMode;
@@ -41,9 +41,9 @@ public class BuilderGhostCar : GhostCar
         ChangeDirection(savedDirection);
         SetSize(entityPrefab);
         SetDistancesFromCursor();
-        AssignCliclableStates();
+        AssignClickableStates();
 
-        Hoveredfield = null;
+        hoveredField = null;
     }
 
     private void SetDistancesFromCursor()
@@ -82,7 +82,7 @@ public class BuilderGhostCar : GhostCar
 
         // When a cell is hovered the preview stays snapped to it instead of following the cursor.
         if (Entity != null)
-            if (Hoveredfield == null)
+            if (hoveredField == null)
                 MoveToCursor();
     }
 
@@ -181,14 +181,14 @@ public class BuilderGhostCar : GhostCar
         SetDistancesFromCursor();
 
         FieldManager.RemoveAllFieldClickable();
-        AssignCliclableStates();
+        AssignClickableStates();
     }
 
     /// <summary>
     /// Marks each free cell from which a car of this length fits along its direction without
     /// running off the map or into a car.
     /// </summary>
-    private void AssignCliclableStates()
+    private void AssignClickableStates()
     {
         var occupationMap = FieldManager.BarrierMap(CarManager.cars.Cast<ParentCar>().ToList());
 
@@ -248,7 +248,7 @@ public class BuilderGhostCar : GhostCar
 
     public void FieldHover(Field field)
     {
-        Hoveredfield = field;
+        hoveredField = field;
         field_x = field.field_x;
         field_y = field.field_y;
 
@@ -275,7 +275,7 @@ public class BuilderGhostCar : GhostCar
     public void FieldHoverDelete()
     {
         Field.AllHoverDelete();
-        Hoveredfield = null;
+        hoveredField = null;
         MakeTransparent(0.35f);
     }
 

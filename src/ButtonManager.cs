@@ -120,7 +120,7 @@ public class ButtonManager : MonoBehaviour
         }
     }
 
-    public static void LoadbBuildButtons()
+    public static void LoadBuildButtons()
     {
         GameObject.Find("Canvas").transform.Find("PlayButtons").transform.position = new Vector3(0, 3000, 0);
         GameObject.Find("Canvas").transform.Find("BuildButtons").transform.position = BuildButtonsPos;

@@ -68,7 +68,7 @@ public class CarManager : MonoBehaviour
 	public static List<Step> takenSteps = new List<Step>();
 	static List<Task> tasks = new List<Task>();
 
-	static bool isWined;
+	static bool isWon;
 	LoadingScript loadingScript;
 	public static int actStepNumberInQue;
 	public static string FileName;
@@ -104,7 +104,7 @@ public class CarManager : MonoBehaviour
     // Beállítja a menüket, létrehozza a solver és a generátorok példányait, majd betölti a kiválasztott pályát (generált, szerveres, beépített vagy saját). Üres saját pályánál csak a pálya neve jelenik meg.
     public void Init()
 	{
-        TimerManager.active.DeletAll();
+        TimerManager.active.DeleteAll();
         storage = gameObject.AddComponent<WebStorage>();
 		actStepNumberInQue = -1;
 
@@ -124,7 +124,7 @@ public class CarManager : MonoBehaviour
         FillDictionaries();
 		ButtonManager.PlayerStepTextRefresh(false);
 
-		isWined = false;
+		isWon = false;
 		cars = new List<GameCar>();
 		GameCar.targetCar = null;
 
@@ -170,7 +170,7 @@ public class CarManager : MonoBehaviour
 			{
 				// Cleared so a later generated level does not reuse cars kept from an earlier one.
 				SavedCars = null;
-				StartBuildInLevel();
+				StartBuiltInLevel();
 			}
 		}
 		else
@@ -243,7 +243,7 @@ public class CarManager : MonoBehaviour
 		killTasks = true;
 		await Task.WhenAll(tasks.ToList());
 
-		TimerManager.active.DeletAll();
+		TimerManager.active.DeleteAll();
 		takenSteps.Clear();
 		actStepNumberInQue = -1;
 		// The Set...Level call after the load only rewrites static flags, which Init reads when
@@ -273,7 +273,7 @@ public class CarManager : MonoBehaviour
 			}
 			else
 			{
-				SetBuildInLevel(level);
+				SetBuiltInLevel(level);
 			}
 		}
 	}
@@ -290,7 +290,7 @@ public class CarManager : MonoBehaviour
 
 
 		takenSteps.Clear();
-		TimerManager.active.DeletAll();
+		TimerManager.active.DeleteAll();
 		SceneManager.LoadScene("Menu 3D");
 		if (isMyLevel) { Menu.actMenu = Menu.Menus.mMaps; }
 		else
@@ -307,12 +307,12 @@ public class CarManager : MonoBehaviour
 	public void FixedUpdate()
 	{
 		// Car movement is stepped here only while the solver is idle.
-		if (solver.inProcess == false&&GameCar.isThereAMovingCar) { GameCar.movingdCar.MoveProcess(); }
+		if (solver.inProcess == false&&GameCar.isThereAMovingCar) { GameCar.movingCar.MoveProcess(); }
 	}
 
 	public void MainCycle()
 	{
-		if (isWined) { winParticle.transform.position = GameCar.targetCarEntity.transform.position; }
+		if (isWon) { winParticle.transform.position = GameCar.targetCarEntity.transform.position; }
 	}
 
 	public async void Solve(AutoSolver.WhereFrom whereFrom = AutoSolver.WhereFrom.basic)
@@ -355,7 +355,7 @@ public class CarManager : MonoBehaviour
 
     public static void winAnimation()
     {
-        isWined = true;
+        isWon = true;
     }
 
 
@@ -423,7 +423,7 @@ public class CarManager : MonoBehaviour
 		level = buttonNumber;
 	}
     //a játékba épített pálya
-    public static void SetBuildInLevel(int number)
+    public static void SetBuiltInLevel(int number)
 	{
         isServerLevel = false;
         isEmpty = false;
@@ -432,7 +432,7 @@ public class CarManager : MonoBehaviour
 		isGenerated = false;
 	}
 
-	private void StartBuildInLevel()
+	private void StartBuiltInLevel()
 	{
 		var textAsset = Resources.Load<TextAsset>($"Levels/level{level}");
 		ReadCars(textAsset);
@@ -630,7 +630,7 @@ public class CarManager : MonoBehaviour
 		bool doOnce = false;
 		for (int i = 0; i < cars.Count && doOnce == false; i++)
 		{
-			if (cars[i].HoverkDecide(hit.transform.gameObject))
+			if (cars[i].HoverDecide(hit.transform.gameObject))
 			{
 				doOnce = true;
 			}

@@ -42,11 +42,11 @@ public class DesktopGenerator : MonoBehaviour
 		carManager.CreateCar(generatorCar_x_pos, generatorCar_y_pos, carManager.car2Prefab, VisibleCar.Directions.Right, carManager.winParticle);
         CarManager.solver.LoadingStart();
 
-        int maxnCarNumber = 30;
+        int maxCarNumber = 30;
 
 		// Stops after 30 iterations, when a placement finds no position, or when
 		// CarManager.killTasks is set.
-		for (int i = 0; i < maxnCarNumber && generatorCar_continueGeneration && !CarManager.killTasks; i++)
+		for (int i = 0; i < maxCarNumber && generatorCar_continueGeneration && !CarManager.killTasks; i++)
         {
 			VisibleCar.Directions newCarDirection;
 			GameObject newCarType = carManager.carPrefabs[random.Next(carManager.carPrefabs.Count)];
@@ -237,7 +237,7 @@ public class DesktopGenerator : MonoBehaviour
 		// Solvers run in parallel and report through TryPutFromGeneratorEnd, so possiblePositions
 		// must be filled under the lock there.
 		Parallel.ForEach(generatePosArray, actPos => {
-			TryPutFromGerenerator(actPos.x, actPos.y, generatorCar_Size, generatorCar_isHorizontal);
+			TryPutFromGenerator(actPos.x, actPos.y, generatorCar_Size, generatorCar_isHorizontal);
 		});
 
 
@@ -259,7 +259,7 @@ public class DesktopGenerator : MonoBehaviour
         }
 	}
 
-	private void TryPutFromGerenerator(int i, int j, int size, bool isHorizontal)
+	private void TryPutFromGenerator(int i, int j, int size, bool isHorizontal)
 	{
 		List<SolverCar> newSolverCars = AutoSolver.GameToSolverCar(CarManager.cars);
 		SolverCar actGeneratedCar = new SolverCar(i, j, size, false, isHorizontal);

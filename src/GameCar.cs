@@ -13,7 +13,7 @@ public class GameCar : VisibleCar
     private static CarManager carManager;
     private bool isSelected;
     public static GameCar selectedCar;
-    public static GameCar movingdCar { get; private set; }
+    public static GameCar movingCar { get; private set; }
     public static GameCar targetCar;
     public static GameObject targetCarEntity { get; private set; }
     private bool isHovered;
@@ -66,7 +66,7 @@ public class GameCar : VisibleCar
         selectedCar = null;
         isSelected = false;
         hoveredCar = null;
-        movingdCar = null;
+        movingCar = null;
 
         if (direction == Directions.Left || direction == Directions.Right)
             isHorizontal = true;
@@ -144,7 +144,7 @@ public class GameCar : VisibleCar
     /// Returns true only when the hover moves onto this car; hovering the already hovered car
     /// returns false.
     /// </summary>
-    public bool HoverkDecide(GameObject CheckNode)
+    public bool HoverDecide(GameObject CheckNode)
     {
         if (Entity.transform.Equals(CheckNode.transform))
         {
@@ -263,7 +263,7 @@ public class GameCar : VisibleCar
         int target_y,
         bool isUndoOrRedo = false)
     {
-        movingdCar = selectedCar;
+        movingCar = selectedCar;
 
         int move_x, move_y;
         int move_onOneStepLength;
@@ -342,7 +342,7 @@ public class GameCar : VisibleCar
 
     public void ElementFinalMoveStart()
     {
-        movingdCar = selectedCar;
+        movingCar = selectedCar;
 
         int onOneStepMoveSpeed = 20;
         // Cells from the car's front end to the map edge. Example: mapSize 6, field_x 2, size 2
@@ -391,7 +391,7 @@ public class GameCar : VisibleCar
                 isSelected = false;
                 selectedCar = null;
                 FieldManager.isThereAnyProcess = false;
-                movingdCar = null;
+                movingCar = null;
                 return;
             }
         }

@@ -170,7 +170,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
         float r = 2.7f;
 
         int turnPerRound = 3;
-        Vector3 originalPosiion = Combination.transform.position;
+        Vector3 originalPosition = Combination.transform.position;
 
         TimerManager.active.AddTimer(0.01f, () =>
         {
@@ -183,7 +183,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
 
             // Moves the wheel along a circle of radius 2.7 so it turns about a point beside its
             // own pivot.
-            Combination.transform.position = originalPosiion + new Vector3(-(r - r * Mathf.Cos(angle * Mathf.Deg2Rad)), 0,
+            Combination.transform.position = originalPosition + new Vector3(-(r - r * Mathf.Cos(angle * Mathf.Deg2Rad)), 0,
                                             -(Mathf.Sin(angle * Mathf.Deg2Rad) * r));
         }
         , random.Next(15, 30), action);

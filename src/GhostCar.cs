@@ -36,10 +36,10 @@ public class GhostCar : VisibleCar
     }
 
     /// <summary>
-    /// absorbaion is the alpha from 0 to 1; the tint is replaced by white. Switches the Standard
+    /// alpha runs from 0 to 1; the tint is replaced by white. Switches the Standard
     /// shader to transparent blending at queue 3000.
     /// </summary>
-    protected void MakeTransparent(float absorbaion)
+    protected void MakeTransparent(float alpha)
     {
         Renderer entityRenderer = this.Entity.GetComponent<Renderer>();
         entityRenderer.material.shader = Shader.Find("Standard");
@@ -53,7 +53,7 @@ public class GhostCar : VisibleCar
         entityRenderer.material.renderQueue = 3000;
         var tempcolor = entityRenderer.material.color;
         tempcolor = Color.white;
-        tempcolor.a = absorbaion;
+        tempcolor.a = alpha;
         entityRenderer.material.color = tempcolor;
     }
 }

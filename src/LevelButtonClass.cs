@@ -27,7 +27,7 @@ public abstract class LevelButtonClass: ButtonClass
         // value is ready when Game starts.
         SceneManager.LoadSceneAsync("Game");
 
-        CarManager.SetBuildInLevel(buttonNumber);
+        CarManager.SetBuiltInLevel(buttonNumber);
     }
 
     public override void OnPointerEnter(PointerEventData eventData)

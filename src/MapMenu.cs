@@ -43,7 +43,7 @@ class MapMenu: Menu
     {
         SceneManager.LoadScene("Game");
 
-        CarManager.SetBuildInLevel(level);
+        CarManager.SetBuiltInLevel(level);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ class MapMenu: Menu
             foreach (GameLevelButton level in level_buttons)
                 level.QuickUnLock();
 
-        TimerManager.active.DeletAll();
+        TimerManager.active.DeleteAll();
         base.DisAppear();
     }
 }

@@ -68,7 +68,7 @@ public class RegisterMenu : AuthMenu
 
         var emailInput = transform.Find("emailInput").GetComponent<TMP_InputField>();
         // Filters typed characters as they are entered; the full address is checked again in
-        // chechDataCorrectness.
+        // checkDataCorrectness.
         emailInput.onValidateInput += ValidateInputEmail;
 
         var userNameInput = transform.Find("userNameInput").GetComponent<TMP_InputField>();
@@ -224,7 +224,7 @@ For any questions about these terms, you can contact Jane Doe at support@mail.ex
     /// Checks run in a fixed order and stop at the first failure. Only that one message is shown,
     /// so acceptance is reported before any field problems.
     /// </summary>
-    private bool chechDataCorrectness(string register_userName, string register_email, string register_password, string register_passwordConfirm)
+    private bool checkDataCorrectness(string register_userName, string register_email, string register_password, string register_passwordConfirm)
     {
         if (!transform.Find("Accept things").transform.Find("Toggle").gameObject.GetComponent<Toggle>().isOn)
         {
@@ -267,7 +267,7 @@ For any questions about these terms, you can contact Jane Doe at support@mail.ex
         string register_password = transform.Find("password").GetComponent<TMP_InputField>().text;
         string register_passwordConfirm = transform.Find("passwordConfirm").GetComponent<TMP_InputField>().text;
 
-        if (!chechDataCorrectness(register_userName, register_email, register_password, register_passwordConfirm))
+        if (!checkDataCorrectness(register_userName, register_email, register_password, register_passwordConfirm))
         {
             return;
         }
@@ -331,14 +331,14 @@ For any questions about these terms, you can contact Jane Doe at support@mail.ex
             Code = emailCode
         };
 
-        SendData(data, "auth/confirmemail", CrudMethods.Post, VeirfySuccess, "Verification failed");
+        SendData(data, "auth/confirmemail", CrudMethods.Post, VerifySuccess, "Verification failed");
     }
 
     /// <summary>
     /// Login runs first so the account is signed in before the main menu opens and shows the
     /// success message.
     /// </summary>
-    private void VeirfySuccess(string json)
+    private void VerifySuccess(string json)
     {
         LoginMenu.Login(json);
 

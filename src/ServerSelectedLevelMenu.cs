@@ -93,7 +93,7 @@ public class ServerSelectedLevelMenu : SelectedLevelMenu
             return;
         }
 
-        RatigShow();
+        RatingShow();
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ public class ServerSelectedLevelMenu : SelectedLevelMenu
     /// to N-0.2 inclusive is half, above that is filled. Example: 3.5 gives stars 2 and 3 filled,
     /// star 4 half, star 5 empty. Star 1 is never changed here, so it keeps its prefab sprite.
     /// </summary>
-    private void RatigShow()
+    private void RatingShow()
     {
         Ratings.transform.position = RatingsPos;
         // Invariant culture keeps the decimal point a dot whatever the player's locale, e.g. 3.5

@@ -55,7 +55,7 @@ public class TimerManager
         }
     }
 
-    public void DeletAll()
+    public void DeleteAll()
     {
         lock (timers)
         {

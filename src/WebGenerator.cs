@@ -40,11 +40,11 @@ public class WebGenerator : MonoBehaviour
 		CarManager.solver.LoadingStart();
 
 
-		int maxnCarNumber = 30;
+		int maxCarNumber = 30;
 
 		// Stops after 30 iterations, when a placement finds no position, or when
 		// CarManager.killTasks is set.
-		for (int i = 0; i < maxnCarNumber && generatorCar_continueGeneration && !CarManager.killTasks; i++)
+		for (int i = 0; i < maxCarNumber && generatorCar_continueGeneration && !CarManager.killTasks; i++)
 		{
 			VisibleCar.Directions newCarDirection;
 			GameObject newCarType = carManager.carPrefabs[random.Next(carManager.carPrefabs.Count)];
@@ -238,7 +238,7 @@ public class WebGenerator : MonoBehaviour
 		// Candidates are solved one after another, so possiblePositions needs no lock here.
 		foreach (var actPos in generatePosArray)
 		{
-			yield return StartCoroutine(TryPutFromGerenerator(actPos.x, actPos.y, generatorCar_Size, generatorCar_isHorizontal));
+			yield return StartCoroutine(TryPutFromGenerator(actPos.x, actPos.y, generatorCar_Size, generatorCar_isHorizontal));
 		}
 
 		if (possiblePositions.Count > 0)
@@ -256,7 +256,7 @@ public class WebGenerator : MonoBehaviour
 		}
 	}
 
-	private IEnumerator TryPutFromGerenerator(int i, int j, int size, bool isHorizontal)
+	private IEnumerator TryPutFromGenerator(int i, int j, int size, bool isHorizontal)
 	{
 		List<SolverCar> newSolverCars = AutoSolver.GameToSolverCar(CarManager.cars);
 		SolverCar actGeneratedCar = new SolverCar(i, j, size, false, isHorizontal);
