@@ -323,12 +323,12 @@ public class AutoSolver : MonoBehaviour
     /// </summary>
     public static List<SolverCar> GameToSolverCar(List<GameCar> gameCars)
     {
-        List<SolverCar> temp = new List<SolverCar>();
+        List<SolverCar> solverCars = new List<SolverCar>();
         foreach (var car in gameCars)
         {
-            temp.Add(new SolverCar(car.field_x, car.field_y, car.size, car.isTarget, car.isHorizontal));
+            solverCars.Add(new SolverCar(car.field_x, car.field_y, car.size, car.isTarget, car.isHorizontal));
         }
-        return temp;
+        return solverCars;
     }
 
     void Animate(ref int i)

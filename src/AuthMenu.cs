@@ -27,10 +27,10 @@ public abstract class AuthMenu : Menu
         Transform TogglePasswordTransform = transform.Find("ShowPasswordToggle");
         if (TogglePasswordTransform != null)
         {
-            Toggle toggle_ = TogglePasswordTransform.GetComponent<Toggle>();
-            if(toggle_ != null) 
+            Toggle toggle = TogglePasswordTransform.GetComponent<Toggle>();
+            if(toggle != null) 
             {
-                toggle_.interactable = false; 
+                toggle.interactable = false; 
             }
         }
 
@@ -42,10 +42,10 @@ public abstract class AuthMenu : Menu
         Transform TogglePasswordTransform = transform.Find("ShowPasswordToggle");
         if(TogglePasswordTransform != null) 
         {
-            Toggle toggle_ = TogglePasswordTransform.GetComponent<Toggle>();
-            if(toggle_ != null) 
+            Toggle toggle = TogglePasswordTransform.GetComponent<Toggle>();
+            if(toggle != null) 
             {
-                toggle_.interactable = true; 
+                toggle.interactable = true; 
             }
         }
     }

@@ -493,9 +493,9 @@ public class CarManager : MonoBehaviour
 				var content = line[j];
 				if (content != "0")
 				{
-					var cont = content.Split('-');
-					var type = cont[0];
-					var direction = cont[1];
+					var parts = content.Split('-');
+					var type = parts[0];
+					var direction = parts[1];
 					var prefab = carTypeDictionary[type];
 					var dir = directionDictionary[direction];
 
@@ -557,9 +557,9 @@ public class CarManager : MonoBehaviour
 				{
 					if (assetLineArray[widthCounter] != "0")
 					{
-						var temp = assetLineArray[widthCounter].Split('-');
-						var type = temp[0];
-						var direction = temp[1];
+						var parts = assetLineArray[widthCounter].Split('-');
+						var type = parts[0];
+						var direction = parts[1];
 						var prefab = carTypeDictionary[type];
 						var dir = directionDictionary[direction];
 
@@ -1006,11 +1006,11 @@ public class CarManager : MonoBehaviour
                     {
                         // The server may answer with a list of identity errors; at most three of
                         // them are shown.
-                        var Errors = JsonConvert.DeserializeObject<List<RegisterMenu.IdentityError>>(text);
-                        if (Errors != null && Errors.Count > 0)
+                        var errors = JsonConvert.DeserializeObject<List<RegisterMenu.IdentityError>>(text);
+                        if (errors != null && errors.Count > 0)
                         {
                             string msg = baseErrorMessage + ":\n";
-                            foreach (var err in Errors.Take(3))
+                            foreach (var err in errors.Take(3))
                             {
                                 msg += "- " + err.Description + "\n";
                             }

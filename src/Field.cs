@@ -56,10 +56,10 @@ public class Field : MonoBehaviour
         
 
         // Child 1 of the cell prefab holds the renderer whose color shows the cell state.
-        Renderer myColor = Entity.transform.GetChild(1).gameObject.GetComponent<Renderer>();
+        Renderer blockRenderer = Entity.transform.GetChild(1).gameObject.GetComponent<Renderer>();
         if (!isInGoal)
         {
-            BasicColor = myColor.material.color;
+            BasicColor = blockRenderer.material.color;
             // Colors above 1 add brightness, so the clickable and hovered tints stand out from the
             // base.
             clickableColor = BasicColor + new Color(0, 2, 0);
@@ -70,7 +70,7 @@ public class Field : MonoBehaviour
             BasicColor = new Color(1.5f, 1.38f, 0.24f);
             clickableColor = BasicColor + new Color(0, 3, 0);
             hoveredColor = clickableColor + new Color(1, 1, 1);
-            myColor.material.color = BasicColor;
+            blockRenderer.material.color = BasicColor;
         }
 
     }
@@ -180,14 +180,14 @@ public class Field : MonoBehaviour
 
     private void ElementSelectDelete()
     {
-        Renderer myColor = Entity.transform.GetChild(1).gameObject.GetComponent<Renderer>();
+        Renderer blockRenderer = Entity.transform.GetChild(1).gameObject.GetComponent<Renderer>();
         if (isClickable)
         {
-            myColor.material.color = clickableColor;
+            blockRenderer.material.color = clickableColor;
         }
         else
         {
-            myColor.material.color = BasicColor;
+            blockRenderer.material.color = BasicColor;
         }
         isSelected = false;
     }
@@ -196,14 +196,14 @@ public class Field : MonoBehaviour
     {
         if (!isSelected)
         {
-            Renderer myColor = Entity.transform.GetChild(1).gameObject.GetComponent<Renderer>();
+            Renderer blockRenderer = Entity.transform.GetChild(1).gameObject.GetComponent<Renderer>();
             if (isClickable)
             {
-                myColor.material.color = clickableColor;
+                blockRenderer.material.color = clickableColor;
             }
             else
             {
-                myColor.material.color = BasicColor;
+                blockRenderer.material.color = BasicColor;
             }
         }
         isHovered = false;

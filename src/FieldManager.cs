@@ -45,7 +45,7 @@ public class FieldManager : MonoBehaviour
     #endregion
 
     #region methods
-    public static Field FindState(int x, int y)
+    public static Field FindField(int x, int y)
     {
         return Fields[x, y];
     }
@@ -201,25 +201,25 @@ public class FieldManager : MonoBehaviour
 
     void ClickDecide(RaycastHit hit)
     {
-        bool memory = false;//optimization
+        bool isFound = false;
         // Stops scanning grid cells after the first match, since only one cell owns the hit
         // object.
-        for (int i = 0; i < mapSize && memory == false; i++)
+        for (int i = 0; i < mapSize && isFound == false; i++)
         {
-            for (int j = 0; j < mapSize && memory == false; j++)
+            for (int j = 0; j < mapSize && isFound == false; j++)
             {
                 if (Fields[i, j].ClickDecide(hit.transform.gameObject))
-                    memory = true;
+                    isFound = true;
             }
         }
 
         for (int i = 0; i < goalFieldCount; i++)
         {
             if (GoalFields[i].ClickDecide(hit.transform.gameObject))
-                memory = true;
+                isFound = true;
         }
 
-        if (!memory)
+        if (!isFound)
         {
             //ресет выделения
             Field.AllSelectDelete();
@@ -229,23 +229,23 @@ public class FieldManager : MonoBehaviour
 
     void HoverDecide(RaycastHit hit)
     {
-        bool memory = false;//optimization
-        for (int i = 0; i < mapSize && memory == false; i++)
+        bool isFound = false;
+        for (int i = 0; i < mapSize && isFound == false; i++)
         {
-            for (int j = 0; j < mapSize && memory == false; j++)
+            for (int j = 0; j < mapSize && isFound == false; j++)
             {
                 if (Fields[i, j].HoverDecide(hit.transform.gameObject))
-                    memory = true;
+                    isFound = true;
             }
         }
         for (int i = 0; i < goalFieldCount; i++)
         {
             if (GoalFields[i].HoverDecide(hit.transform.gameObject))
-                memory = true;
+                isFound = true;
         }
 
         // A cell top that is not clickable clears the hover, as in ClickDecide.
-        if (!memory)
+        if (!isFound)
         {
             Field.AllHoverDelete();
         }

@@ -266,7 +266,7 @@ public class GameCar : VisibleCar
         movingCar = selectedCar;
 
         int move_x, move_y;
-        int move_onOneStepLength;
+        int moveLength;
         int carField_x, carField_y;
 
         if (isHorizontal)
@@ -286,7 +286,7 @@ public class GameCar : VisibleCar
                 move_x = target_x - (field_x + size - 1);
                 carField_x = field_x;
             }
-            move_onOneStepLength = Math.Abs(move_x);
+            moveLength = Math.Abs(move_x);
         }
         else
         {
@@ -302,7 +302,7 @@ public class GameCar : VisibleCar
                 move_y = target_y - (field_y + size - 1);
                 carField_y = field_y;
             }
-            move_onOneStepLength = Math.Abs(move_y);
+            moveLength = Math.Abs(move_y);
         }
 
         field_x += move_x;
@@ -320,8 +320,8 @@ public class GameCar : VisibleCar
             CarManager.takenSteps.Add(new Step()
             {
                 car = selectedCar,
-                step_from = FieldManager.FindState(carField_x, carField_y),
-                step_to = FieldManager.FindState(target_x, target_y)
+                step_from = FieldManager.FindField(carField_x, carField_y),
+                step_to = FieldManager.FindField(target_x, target_y)
             });
         }
         ButtonManager.PlayerStepTextRefresh(false);
@@ -332,7 +332,7 @@ public class GameCar : VisibleCar
         int moveSpeed = 7;
         // Frames at 35 per second: 7 per cell plus 5 fixed. Example: 2 cells gives 19 frames,
         // about 0.54 s.
-        moveQuantity = moveSpeed * move_onOneStepLength + 5;
+        moveQuantity = moveSpeed * moveLength + 5;
         AllMovingTime = moveQuantity / 35f;
 
         // Velocity in world units per second, so moveVector times elapsed time reaches the full
@@ -354,7 +354,7 @@ public class GameCar : VisibleCar
         CarManager.takenSteps.Add(new Step()
         {
             car = selectedCar,
-            step_from = FieldManager.FindState(field_x, field_y)
+            step_from = FieldManager.FindField(field_x, field_y)
         });
         ButtonManager.PlayerStepTextRefresh(true);
 

@@ -18,7 +18,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
     private static MainMenu mainMenu;
 
     private bool locked;
-    private bool hoverTry;
+    private bool isHovered;
 
     private GameObject Padlock, openItem, Pipe;
 
@@ -338,7 +338,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
 
         // If the pointer is already over the button when it unlocks, show the hover look and allow
         // clicks at once.
-        if (hoverTry)
+        if (isHovered)
         {
             button.image.color = button.colors.highlightedColor;
             button.interactable = true;
@@ -423,7 +423,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
 
     public override void OnPointerEnter(PointerEventData eventData)
     {
-        hoverTry = true;
+        isHovered = true;
         if (!locked)
         {
             SetClickable();
@@ -450,7 +450,7 @@ public class GameLevelButton : LevelButtonClass, IPointerDownHandler
 
     public override void OnPointerExit(PointerEventData eventData)
     {
-        hoverTry = false;
+        isHovered = false;
         ResetButtonState();
 
         if (locked)

@@ -31,10 +31,10 @@ public class LoginMenu : AuthMenu
         ForgotPasswordMenu2 = transform.Find("ForgotPasswordMenu2").gameObject;
         ForgotPasswordMenu2Pos = ForgotPasswordMenu2.transform.position;
 
-        TMP_InputField commandInput = transform.Find("userNameInput").GetComponent<TMP_InputField>();
-        commandInput.onValidateInput += ValidateInputEmail;
-        TMP_InputField commandInput1 = ForgotPasswordMenu1.transform.Find("EmailInput").GetComponent<TMP_InputField>();
-        commandInput1.onValidateInput += ValidateInputEmail;
+        TMP_InputField userNameInput = transform.Find("userNameInput").GetComponent<TMP_InputField>();
+        userNameInput.onValidateInput += ValidateInputEmail;
+        TMP_InputField emailInput = ForgotPasswordMenu1.transform.Find("EmailInput").GetComponent<TMP_InputField>();
+        emailInput.onValidateInput += ValidateInputEmail;
 
         Toggle toggle = transform.Find("ShowPasswordToggle").gameObject.GetComponent<Toggle>();
         toggle.onValueChanged.AddListener(changePasswordVisibility);

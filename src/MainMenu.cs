@@ -10,7 +10,7 @@ public class MainMenu : Menu
 
     PvpClient pvpClient;
 
-    public static ApiClient apiTeszt;
+    public static ApiClient apiClient;
 
 
 
@@ -44,7 +44,7 @@ public class MainMenu : Menu
             this.DisAppear();
 
 
-       apiTeszt = new ApiClient(this);
+       apiClient = new ApiClient(this);
     }
 
     public void QuitGame()
@@ -99,7 +99,7 @@ public class MainMenu : Menu
     public void ServerLevels()
     {
         // Opens the online levels menu only if the server check lets the callback run.
-        StartCoroutine(apiTeszt.CheckServerAndRun(() =>
+        StartCoroutine(apiClient.CheckServerAndRun(() =>
         {
             this.DisAppear();
             serverLevelsMenu.Appear();

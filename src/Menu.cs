@@ -213,7 +213,7 @@ public abstract class Menu : MonoBehaviour
         allButtonsDisable();
         // Captured by the lambda and passed by ref, but the rotation never reads it.
         int counter = 0;
-        TimerManager.active.AddTimer(0.1f, () => LoginIconAnimate(ref counter), true, "LoadAnimation");
+        TimerManager.active.AddTimer(0.1f, () => LoadingIconAnimate(ref counter), true, "LoadAnimation");
     
     }
 
@@ -229,7 +229,7 @@ public abstract class Menu : MonoBehaviour
         catch {}
     }
 
-    void LoginIconAnimate(ref int i)
+    void LoadingIconAnimate(ref int i)
     {
         loadingIcon.transform.Rotate(0, 0, -45);
     }

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 public class ProfileMenu : AuthMenu
 {
     // Reference to the webapi
-    public static ApiClient apiTeszt;       // The api client
+    public static ApiClient apiClient;       // The api client
     public static LoginMenu loginMenu;      // Reference to the login menu
     public static RegisterMenu registerMenu;    // Reference to the register menu
     public static UpdateEmailMenu updateEmailMenu;        // Reference to the update email menu
@@ -23,7 +23,7 @@ public class ProfileMenu : AuthMenu
         // Invoke the base
         base.Start();
 
-        apiTeszt = new ApiClient(this);
+        apiClient = new ApiClient(this);
         loginButton = transform.Find("Login").gameObject;
         logoutButton = transform.Find("Logout").gameObject;
         registerButton = transform.Find("Register").gameObject;
@@ -58,7 +58,7 @@ public class ProfileMenu : AuthMenu
     public void StartLogin()
     {   
         // Run the server check, then show the login menu
-        StartCoroutine(apiTeszt.CheckServerAndRun(() =>
+        StartCoroutine(apiClient.CheckServerAndRun(() =>
         {
             DisAppear();
             loginMenu.Appear();
@@ -68,7 +68,7 @@ public class ProfileMenu : AuthMenu
     public void StartRegister()
     {   
         // Run the server check, then show the register menu
-        StartCoroutine(apiTeszt.CheckServerAndRun(() =>
+        StartCoroutine(apiClient.CheckServerAndRun(() =>
         {
             DisAppear();
             registerMenu.Appear();
@@ -88,7 +88,7 @@ public class ProfileMenu : AuthMenu
     public void UpdateEmailClick()
     {   
         // Run the server check, then show the update email menu
-        StartCoroutine(apiTeszt.CheckServerAndRun(() =>
+        StartCoroutine(apiClient.CheckServerAndRun(() =>
         {
             DisAppear();
             updateEmailMenu.Appear();
@@ -98,7 +98,7 @@ public class ProfileMenu : AuthMenu
     public void UpdatePasswordClick()
     {   
         // Run the server check, then show the update password menu
-        StartCoroutine(apiTeszt.CheckServerAndRun(() =>
+        StartCoroutine(apiClient.CheckServerAndRun(() =>
         {
             DisAppear();
             updatePasswordMenu.Appear();
@@ -196,7 +196,7 @@ public class ProfileMenu : AuthMenu
 
     public void DeleteClick()
     {   
-        StartCoroutine(apiTeszt.CheckServerAndRun(() =>
+        StartCoroutine(apiClient.CheckServerAndRun(() =>
         {
             DeleteMenuAppear();
         }));

@@ -18,8 +18,8 @@ public class StarButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
         carManager = GameObject.Find("Cars").GetComponent<CarManager>();
         // The star's rating comes from the last character of its object name, so "Star3" gives 3;
         // a name not ending in a digit throws here.
-        string lastSubstring = gameObject.name;
-        char lastChar = lastSubstring[lastSubstring.Length - 1];
+        string objectName = gameObject.name;
+        char lastChar = objectName[objectName.Length - 1];
         Number = int.Parse(lastChar.ToString());
     }
 

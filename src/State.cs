@@ -53,19 +53,19 @@ public class State
 
     List<CarStep> ShowActualSteps() 
     {
-        List<CarStep> tic_tacs = new List<CarStep>(cars.cars.Count);
+        List<CarStep> carSteps = new List<CarStep>(cars.cars.Count);
         bool[,] barrierMap = FieldManager.BarrierMap(cars.cars.Cast<ParentCar>().ToList());
         for(int i = 0; i < cars.cars.Count; i++) 
         {
             List<Field> steps = FieldManager.StepOptions(cars.cars[i],cars.cars.Cast<ParentCar>().ToList(), barrierMap);
-            CarStep tac = new CarStep
+            CarStep carStep = new CarStep
             {
                 car = cars.cars[i],
                 steps = steps
             };
-            tic_tacs.Add(tac);
+            carSteps.Add(carStep);
         }
-        return tic_tacs;
+        return carSteps;
     }
 
     public List<State> ShowActualStates() 
@@ -198,7 +198,7 @@ public class State
                 }
                 if ( start >= 0 && end <= 0)
                 {
-                    bool inFieldsize;
+                    bool isInSweptRange;
                     // The swept range runs from the root's top to its bottom shifted by rootDif
                     // when moving down, or from its top shifted by rootDif to its top when moving
                     // up.
@@ -206,28 +206,28 @@ public class State
                     {
                         if (car.isHorizontal)
                         {
-                            inFieldsize = car.field_y >= rootBarrierCar.field_y && car.field_y <= rootBarrierCar.field_y + rootDif + rootBarrierCar.size - 1;
+                            isInSweptRange = car.field_y >= rootBarrierCar.field_y && car.field_y <= rootBarrierCar.field_y + rootDif + rootBarrierCar.size - 1;
                         }
                         else
                         {
-                            inFieldsize = car.field_y >= rootBarrierCar.field_y && car.field_y <= rootBarrierCar.field_y + rootDif + rootBarrierCar.size - 1;
+                            isInSweptRange = car.field_y >= rootBarrierCar.field_y && car.field_y <= rootBarrierCar.field_y + rootDif + rootBarrierCar.size - 1;
                         }
                     }
                     else
                     {
                         if (car.isHorizontal)
                         {
-                            inFieldsize = car.field_y >= rootBarrierCar.field_y + rootDif && car.field_y <= rootBarrierCar.field_y;
+                            isInSweptRange = car.field_y >= rootBarrierCar.field_y + rootDif && car.field_y <= rootBarrierCar.field_y;
                         }
                         else
                         {
-                            inFieldsize = (car.field_y + car.size-1) >= rootBarrierCar.field_y + rootDif && car.field_y <= rootBarrierCar.field_y;
+                            isInSweptRange = (car.field_y + car.size-1) >= rootBarrierCar.field_y + rootDif && car.field_y <= rootBarrierCar.field_y;
                         }
                     }
                         
 
 
-                    if (inFieldsize)
+                    if (isInSweptRange)
                     {
                         barrierCars.Add(car);
 
@@ -308,32 +308,32 @@ public class State
                 }
                 if (start >= 0 && end <= 0)
                 {
-                    bool inFieldsize;
+                    bool isInSweptRange;
                     if (rootDif > 0)
                     {
                         if (car.isHorizontal)
                         {
-                            inFieldsize = car.field_x >= rootBarrierCar.field_x && car.field_x <= rootBarrierCar.field_x + rootDif + rootBarrierCar.size - 1;
+                            isInSweptRange = car.field_x >= rootBarrierCar.field_x && car.field_x <= rootBarrierCar.field_x + rootDif + rootBarrierCar.size - 1;
                         }
                         else
                         {
-                            inFieldsize = car.field_x >= rootBarrierCar.field_x && car.field_x <= rootBarrierCar.field_x + rootDif + rootBarrierCar.size - 1;
+                            isInSweptRange = car.field_x >= rootBarrierCar.field_x && car.field_x <= rootBarrierCar.field_x + rootDif + rootBarrierCar.size - 1;
                         }
                     }
                     else
                     {
                         if (car.isHorizontal)
                         {
-                            inFieldsize = car.field_x + car.size - 1 >= rootBarrierCar.field_x + rootDif && car.field_x <= rootBarrierCar.field_x;
+                            isInSweptRange = car.field_x + car.size - 1 >= rootBarrierCar.field_x + rootDif && car.field_x <= rootBarrierCar.field_x;
                         }
                         else
                         {
-                            inFieldsize = car.field_x >= rootBarrierCar.field_x + rootDif && car.field_x <= rootBarrierCar.field_x;
+                            isInSweptRange = car.field_x >= rootBarrierCar.field_x + rootDif && car.field_x <= rootBarrierCar.field_x;
                         }
                     }
 
 
-                    if (inFieldsize)
+                    if (isInSweptRange)
                     {
                         barrierCars.Add(car);
 

@@ -45,11 +45,11 @@ public class UpdateEmailMenu : AuthMenu
     {
         profileMenu = transform?.parent?.Find("ProfileMenu")?.gameObject.GetComponent<ProfileMenu>();
 
-        TMP_InputField nameInputField = transform.Find("emailInput").GetComponent<TMP_InputField>();
+        TMP_InputField emailInput = transform.Find("emailInput").GetComponent<TMP_InputField>();
         // Both email fields share the same character filter.
-        nameInputField.onValidateInput += ValidateInputEmail;
-        TMP_InputField nameInputField2 = transform.Find("emailConfirmInput").GetComponent<TMP_InputField>();
-        nameInputField2.onValidateInput += ValidateInputEmail;
+        emailInput.onValidateInput += ValidateInputEmail;
+        TMP_InputField emailConfirmInput = transform.Find("emailConfirmInput").GetComponent<TMP_InputField>();
+        emailConfirmInput.onValidateInput += ValidateInputEmail;
         transform.Find("ShowPasswordToggle").gameObject.GetComponent<Toggle>().onValueChanged.AddListener(changePasswordVisibility);
         emailConfirmMenu = transform.Find("EmailConfirmMenu").gameObject;
         // The dialog position is stored before hiding so the dialog can be restored to it later.
