@@ -91,9 +91,8 @@ public class AutoSolver : MonoBehaviour
         // The loader is shown by moving it to screen centre and hidden by moving it far off
         // screen.
         loadingObject.transform.position = new Vector3(960, 540, 100);
-        int i = 0;
         // The spinner turns -45 degrees on each 0.1 s tick.
-        TimerManager.active.AddTimer(0.1f, () => Animate(ref i), true, "LoadAnimation");
+        TimerManager.active.AddTimer(0.1f, () => Animate(), true, "LoadAnimation");
         inProcess = true;
         FieldManager.isThereAnyProcess = true;
     }
@@ -331,7 +330,7 @@ public class AutoSolver : MonoBehaviour
         return solverCars;
     }
 
-    void Animate(ref int i)
+    void Animate()
     {
         loadingObject.transform.Rotate(0f, 0f, -45f);
     }

@@ -344,10 +344,7 @@ public class BuilderGhostCar : GhostCar
         entityRenderer.material.DisableKeyword("_ALPHABLEND_ON");
         entityRenderer.material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
         entityRenderer.material.renderQueue = -1;
-        Color tempcolor = entityRenderer.material.color;
-        tempcolor = Color.white;
-        tempcolor.a = 1.0f;
-        entityRenderer.material.color = tempcolor;
+        entityRenderer.material.color = Color.white;
         entityPrefab.GetComponent<Collider>().enabled = true;
     }
 }

@@ -30,8 +30,7 @@ public class ButtonClass : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
     {
         if (button != null)
         {
-            ColorBlock colorblock = button.colors;
-            button.image.color = colorblock.normalColor;
+            button.image.color = button.colors.normalColor;
             // Leaving the button also turns it non-interactable, so it can only be clicked while
             // hovered.
             button.interactable = false;

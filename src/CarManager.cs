@@ -257,14 +257,7 @@ public class CarManager : MonoBehaviour
 		{
 			if (isGenerated)
 			{
-                if (regenerate)
-                {
-                    SetGenerateLevel(true);
-                }
-                else
-                {
-                    SetGenerateLevel(false);
-                }
+                SetGenerateLevel(regenerate);
                 
 			}
             else if(isServerLevel)
@@ -366,14 +359,7 @@ public class CarManager : MonoBehaviour
         IsBuildMode = false;
         isMyLevel = false;
         isGenerated = true;
-        if (generateNew)
-        {
-            GenerateNew = true;
-        }
-        else
-        {
-            GenerateNew = false;
-        }
+        GenerateNew = generateNew;
     }
     private async void StartGeneratedLevel()
 	{
@@ -844,10 +830,10 @@ public class CarManager : MonoBehaviour
     {
         LevelName = saveMenu.transform.Find("Input").GetComponent<TMP_InputField>().text;
         int mapCount = MyMapsMenu.GetAllFromFolder().Count();
-        // The file number starts after the built-in level buttons: with maxButtonPerPage 12 and 3
-        // saved maps, the number is 16.
+        // The file number starts after the built-in level buttons: with maxButtonPerPage 40 and 3
+        // saved maps, the number is 44.
         int num = MapMenu.maxButtonPerPage + mapCount + 1;
-        FileName = $"{LevelName}_level {(num).ToString()}.txt";
+        FileName = $"{LevelName}_level {num}.txt";
         // Browser storage keys the level by its number.
         level = num;
         Save(stepNumber);
@@ -876,14 +862,12 @@ public class CarManager : MonoBehaviour
         t.text = text;
         t.color = color;
 
-        var r = okMenu.GetComponent<RectTransform>();
         t.fontSize = fontsize;
     }
     public void ToggleEverything()
     {
         FieldManager.isThereAnyProcess = true;
         Menu.ButtonToggle = true;
-        AllButtonsDisable();
         AllButtonsDisable();
         if (IsBuildMode) { BuilderManager.GhostCarReset(); }
         FieldManager.RemoveAllFieldClickable();
@@ -892,7 +876,6 @@ public class CarManager : MonoBehaviour
     {
         FieldManager.isThereAnyProcess = false;
         Menu.ButtonToggle = false;
-        AllButtonsEnable();
         AllButtonsEnable();
     }
     public void OkMenuAppear()
@@ -915,7 +898,7 @@ public class CarManager : MonoBehaviour
 			LevelName = stepNumber.ToString();
             int mapCount = MyMapsMenu.GetAllFromFolder().Count();
             int num = MapMenu.maxButtonPerPage + mapCount + 1;
-            FileName = $"{LevelName}_level {(num).ToString()}.txt";
+            FileName = $"{LevelName}_level {num}.txt";
             Save(stepNumber);
             Save(stepNumber);
         }
@@ -1028,8 +1011,7 @@ public class CarManager : MonoBehaviour
                 }
                 throw new Exception(www.error);
             }
-            var resultJson = www.downloadHandler.text;
-            return resultJson;
+            return www.downloadHandler.text;
         }
         
     }
@@ -1097,7 +1079,7 @@ public class CarManager : MonoBehaviour
 		{
 			
             // Reached when the body is not an error list.
-            if ((int)response.StatusCode == 401)
+            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
                 WriteTextWithOkMenu("You are not logged in. Please sign in to continue!", Color.red);
                 throw new Exception("Unauthorized access.");

@@ -362,7 +362,7 @@ public class GameCar : VisibleCar
         int clockLag = 15;
         // Time until the car reaches the exit at 15 frames per cell, which is when the win effect
         // starts.
-        moveTimeToGoal = (float)clockLag * endMargin / 35f;
+        moveTimeToGoal = clockLag * endMargin / 35f;
         isThereAMovingCar = true;
 
         FieldManager.isThereAnyProcess = true;

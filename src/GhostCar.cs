@@ -51,9 +51,8 @@ public class GhostCar : VisibleCar
         entityRenderer.material.EnableKeyword("_ALPHABLEND_ON");
         entityRenderer.material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
         entityRenderer.material.renderQueue = 3000;
-        var tempcolor = entityRenderer.material.color;
-        tempcolor = Color.white;
-        tempcolor.a = alpha;
-        entityRenderer.material.color = tempcolor;
+        Color color = Color.white;
+        color.a = alpha;
+        entityRenderer.material.color = color;
     }
 }

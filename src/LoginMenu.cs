@@ -117,9 +117,8 @@ public class LoginMenu : AuthMenu
         // Deserialize the response
         var response = JsonConvert.DeserializeObject<TokenModel>(json);
 
-        // The expiration is assigned to itself and has no effect. isLoggedIn compares it against
-        // DateTime.UtcNow, so the value as deserialized has to be usable as UTC.
-        response.Expiration = response.Expiration;
+        // isLoggedIn compares the expiration against DateTime.UtcNow, so the value as
+        // deserialized has to be usable as UTC.
 
         // Store values
         Token = response;

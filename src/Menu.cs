@@ -211,9 +211,7 @@ public abstract class Menu : MonoBehaviour
     {
         loadingIcon.transform.position = loadingIconPos;
         allButtonsDisable();
-        // Captured by the lambda and passed by ref, but the rotation never reads it.
-        int counter = 0;
-        TimerManager.active.AddTimer(0.1f, () => LoadingIconAnimate(ref counter), true, "LoadAnimation");
+        TimerManager.active.AddTimer(0.1f, () => LoadingIconAnimate(), true, "LoadAnimation");
     
     }
 
@@ -229,7 +227,7 @@ public abstract class Menu : MonoBehaviour
         catch {}
     }
 
-    void LoadingIconAnimate(ref int i)
+    void LoadingIconAnimate()
     {
         loadingIcon.transform.Rotate(0, 0, -45);
     }

@@ -29,8 +29,8 @@ public class MyLevelButton : LevelButtonClass
         mainMenu = GameObject.Find("Canvas").transform.Find("Main Menu").GetComponent<MainMenu>();
         
         // SerialNumber is global: numbers 1..MapMenu.maxButtonPerPage belong to the built-in
-        // levels, and each of the player's pages holds 21. With MapMenu.maxButtonPerPage = 21 and
-        // page 1, serial 64 gives 64 − 21 − 21 = 22, the 22nd slot.
+        // levels, and each of the player's pages holds 21. With MapMenu.maxButtonPerPage = 40 and
+        // page 1, serial 64 gives 64 − 40 − 21 = 3, the 3rd slot.
         int levelnumber = SerialNumber - MapMenu.maxButtonPerPage - MyMapsMenu.page * MyMapsMenu.maxButtonPerPage;
         this.isAddNewButton = isAddNewButton;
        
@@ -240,7 +240,7 @@ public class MyMapsMenu : Menu
         {
             // Browser storage keys start at 41 and must be contiguous. Listing stops at the first
             // missing or empty key, so a gap hides every later level.
-            int index = 41;
+            int index = MapMenu.maxButtonPerPage + 1;
             List<string> allLevelNames = new List<string>();
             while (!String.IsNullOrEmpty(mainMenu.storage.LoadData(index.ToString())))
             {

@@ -186,8 +186,7 @@ public class ServerSelectedLevelMenu : SelectedLevelMenu
                 StartCoroutine(askContentWeb(info => {
                     if (info != null)
                     {
-                        var content = info;
-                        playWithData(content);
+                        playWithData(info);
                     }
                 }));
             }
@@ -230,10 +229,9 @@ public class ServerSelectedLevelMenu : SelectedLevelMenu
         // Turns escaped \n and \t sequences in the response body into real newline and tab
         // characters.
         content = content.Replace("\\n", "\n").Replace("\\t", "\t");
-        int contentLength = content.Length;
         // Drops the first and last character of the body, the quotes around a JSON string; a body
         // shorter than two characters makes Substring throw.
-        content = content.Substring(1, contentLength - 2);
+        content = content.Substring(1, content.Length - 2);
 
         return content;
     }
@@ -316,8 +314,7 @@ public class ServerSelectedLevelMenu : SelectedLevelMenu
                 StartCoroutine(askContentWeb(info => {
                     if (info != null)
                     {
-                        var content = info;
-                        buildWithData(content);
+                        buildWithData(info);
                     }
                 }));
             }

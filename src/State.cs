@@ -269,8 +269,7 @@ public class State
                         }
                         else if(car.field_y+rootDif >= 0 && (car.field_y + car.size-1+rootDif) < mapSize)
                         {
-                            HashSet<SolverCar> bestBarrierCars = new HashSet<SolverCar>();
-                            bestBarrierCars = barrierCars.ToHashSet();
+                            HashSet<SolverCar> bestBarrierCars = barrierCars.ToHashSet();
                             bestBarrierCars = RecursiveHeuristics_Vertical(bestBarrierCars, car,rootDif);
                             if(bestBarrierCars != null)
                             {
@@ -375,8 +374,7 @@ public class State
                         }
                         else if (car.field_x + rootDif >= 0 && (car.field_x + car.size - 1 + rootDif) < mapSize)
                         {
-                            HashSet<SolverCar> bestBarrierCars = new HashSet<SolverCar>();
-                            bestBarrierCars = barrierCars.ToHashSet();
+                            HashSet<SolverCar> bestBarrierCars = barrierCars.ToHashSet();
                             bestBarrierCars = RecursiveHeuristics_Horizontal(bestBarrierCars, car, rootDif);
                             if (bestBarrierCars != null)
                             {

@@ -114,8 +114,7 @@ public class UpdateEmailMenu : AuthMenu
         if (response.IsSuccessStatusCode)
         {
             var content = await response.Content.ReadAsStringAsync();
-            var userInfo = JsonConvert.DeserializeObject<UserInfo>(content);
-            return userInfo;
+            return JsonConvert.DeserializeObject<UserInfo>(content);
         }
         else
         { throw new System.Exception("I have a bad feeling about this.."); }
@@ -133,8 +132,7 @@ public class UpdateEmailMenu : AuthMenu
             if (www.result == UnityWebRequest.Result.Success)
             {
                 var content = www.downloadHandler.text;
-                var userInfo = JsonConvert.DeserializeObject<UserInfo>(content);
-                callback.Invoke(userInfo);
+                callback.Invoke(JsonConvert.DeserializeObject<UserInfo>(content));
             }
             else
             {

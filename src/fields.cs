@@ -13,7 +13,7 @@ public class fields : MonoBehaviour
     void Start()
     {
         Vector3 pos = new Vector3(0, 10, 0);
-        GameObject a = Instantiate(entityPrefab, pos, Quaternion.identity) as GameObject;
+        Instantiate(entityPrefab, pos, Quaternion.identity);
     }
 
     // Update is called once per frame
